@@ -317,8 +317,17 @@ namespace SyvaRa
         {
 
         }
+        /// <summary>
+        /// Appends the line, with its time, to teamsapp.log in the app data folder while LogToFile is on.
+        /// </summary>
         public void WriteLine(string message)
         {
+            if (!LogToFile)
+                return;
+            lock (this)
+            {
+                System.IO.File.AppendAllText(Utils.GetAppDataPath() + filename, DateTime.Now.ToString("u") + " " + message + Environment.NewLine);
+            }
         }
     }
 }

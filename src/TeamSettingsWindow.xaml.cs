@@ -15,7 +15,6 @@ using MahApps.Metro.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyvaRa.DataObjects;
-using SyvaRa.Helpers;
 using SyvaRa.Properties;
 using SyvaRa.WebServiceAPI;
 
@@ -417,7 +416,7 @@ namespace SyvaRa
             team.IsAdmin = IsMakeAdmin;
 
             JObject response;
-            response = await TeamsServiceAPI.InviteUser(emails[0], team);
+            response = await TeamsServiceAPI.InviteUser(emails[0], team, isOrgAdmin: false);
             // The wait cursor is cleared before the result is checked, so failures also restore
             // it.
             Mouse.OverrideCursor = null;
@@ -515,7 +514,7 @@ namespace SyvaRa
 
         private async void ResendBtn_Click(object sender, RoutedEventArgs e)
         {
-            JObject response = await TeamsServiceAPI.InviteUser(((Invitee)(sender as Control).Tag).InviteeEmail, Team);
+            JObject response = await TeamsServiceAPI.InviteUser(((Invitee)(sender as Control).Tag).InviteeEmail, Team, isOrgAdmin: false);
             Mouse.OverrideCursor = null;
 
             if (response != null)

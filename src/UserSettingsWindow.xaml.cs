@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using SyvaRa.Properties;
 using MahApps.Metro.Controls;
 using SyvaRa.WebServiceAPI;
-using SyvaRa.Dialog;
 
 namespace SyvaRa
 {

@@ -380,7 +380,7 @@ namespace SyvaRa.Custom
         /// </summary>
         internal async Task ShowRecord(Record RecordToShow, Team SelectedTeam)
         {
-            if ((!Preferences.Instance.IsOfflineEnabled) && (!((App)App.Current).IsInternetConnected))
+            if ((!Properties.Settings.Default.IsOfflineEnabled) && (!((App)App.Current).IsInternetConnected))
             {
                 App.ShowMessage("FeatureNotAvailable", false);
                 return;
@@ -925,14 +925,14 @@ namespace SyvaRa.Custom
         {
 
             JObject recordJson = null;
-            if (Preferences.Instance.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected)
+            if (Properties.Settings.Default.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected)
             {
                 recordJson = OfflineDataManager.GetRecord(recordId, isOrgRecord);
             }
             else
             {
                 recordJson = await WebServiceAPI.TeamsServiceAPI.GetRecord(recordId, isOrgRecord);
-                if (Preferences.Instance.IsOfflineEnabled && ((App)Application.Current).IsInternetConnected && recordJson != null && recordJson["status"].ToString() != "error" && !((App)Application.Current).IsDownloadingOfflineData)
+                if (Properties.Settings.Default.IsOfflineEnabled && ((App)Application.Current).IsInternetConnected && recordJson != null && recordJson["status"].ToString() != "error" && !((App)Application.Current).IsDownloadingOfflineData)
                 {//update record only if new details are loaded fro server and record exists in offline memory, and if offline update is not in progress
                     JObject actualRecordJson = recordJson["record"] as JObject;
                     bool hasPermission = Convert.ToBoolean(recordJson["hasPermission"].ToString());

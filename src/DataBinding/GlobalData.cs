@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SyvaRa.DataObjects;
 
 namespace SyvaRa.DataBinding
 {

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SyvaRa.WebServiceAPI;
+using SyvaRa.DataObjects;
 
 namespace SyvaRa.Windows
 {
