@@ -133,6 +133,9 @@ namespace SyvaRa
             base.OnStartup(e);
 
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
+            NetworkChange.NetworkAvailabilityChanged += NetworkChangeHandler;
+            // Registered before the first probe, so a self-hosted service's own certificate is accepted by it.
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += Custom;
             await Task.Factory.StartNew(() => { IsInternetConnected = Utils.IsInternetConnected(); });
 
             byte[] key = new byte[20];
@@ -160,8 +163,6 @@ namespace SyvaRa
             {
                 
             }
-
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += Custom;
 
             // Enable telemetry reporting
             await HockeyClient.Current.SendCrashesAsync(true);
@@ -265,6 +266,7 @@ namespace SyvaRa
         {
             base.OnExit(e);
             NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+            NetworkChange.NetworkAvailabilityChanged -= NetworkChangeHandler;
         }
 
         
@@ -295,6 +297,11 @@ namespace SyvaRa
                 "(if you click Yes you will continue with your work, if you click No the application will close)",
                 e.Exception.Message + (e.Exception.InnerException != null ? "\n" +
                 e.Exception.InnerException.Message : null));
+
+            if (MessageBox.Show(message, "Application Error", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.No)
+            {
+                Current.Shutdown();
+            }
         }
 
         #endregion

@@ -126,6 +126,8 @@ namespace SyvaRa
                 OfflineDatabase.Instance.Open();
                 JObject JResult = new JObject();
                 JObject obj = GetGroupedRecords(OfflineDatabase.Instance.GetRecordsAll());
+                // JSONParser.Parse reads "status" first, as in the online reply.
+                JResult.Add("status", "success");
                 JResult.Add("records",obj);
                 return JResult;
             });

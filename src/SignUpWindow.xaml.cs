@@ -121,7 +121,7 @@ namespace SyvaRa
             }
             else
             {
-                App.ShowMessage("GoogleOAuthFailure", true);
+                App.ShowMessage("GoogleOAuthFailure", false);
             }
         }
 

@@ -69,7 +69,7 @@ namespace SyvaRa
             set
             {
                 _MemberSearchText = value;
-                OnPropertyChanged("MembersSearchText");
+                OnPropertyChanged("MemberSearchText");
                 
                 // Case-insensitive substring match on Name. A null or empty search shows every
                 // member.
@@ -189,7 +189,7 @@ namespace SyvaRa
             JObject response = await TeamsServiceAPI.UpdateTeamName(Team.Id, TeamNameTextBox.Text);
             if (response["status"].ToString() == "error")
             {
-                App.ShowMessage("Failed to update Team name");
+                App.ShowMessage("Failed to update Team name", true);
                 return;
             }
             Team.Name = TeamNameTextBox.Text;
@@ -290,7 +290,7 @@ namespace SyvaRa
             }
             else
             {
-                App.ShowMessage("Failed to remove user from this team");
+                App.ShowMessage("Failed to remove user from this team", true);
                 
             }
         }
@@ -300,7 +300,7 @@ namespace SyvaRa
             object value = await ViewModel.Instance.GetOrganizationUsers();
             if (value is ErrorObj)
             {
-                App.ShowMessage(((ErrorObj)value).Message);
+                App.ShowMessage(((ErrorObj)value).Message, true);
                 Close();
             }
             else
@@ -425,7 +425,7 @@ namespace SyvaRa
             {
                 IsMakeAdmin = false;
 
-                App.ShowMessage("Invitation sent successfully");
+                App.ShowMessage("Invitation sent successfully", true);
                 EmailToinvite.Text = "";
 
                 Mouse.OverrideCursor = Cursors.Wait;
@@ -439,7 +439,7 @@ namespace SyvaRa
             }
             else
             {
-                App.ShowMessage("Failed to invite user");
+                App.ShowMessage("Failed to invite user", true);
             }
             IsEnabled = true;
         }
@@ -506,7 +506,7 @@ namespace SyvaRa
                     }
                     else
                     {
-                        App.ShowMessage(response["response"].ToString());
+                        App.ShowMessage(response["response"].ToString(), true);
                     }
                 }
             }
@@ -519,11 +519,11 @@ namespace SyvaRa
 
             if (response != null)
             {
-                App.ShowMessage("Invitation resent");
+                App.ShowMessage("Invitation resent", true);
             }
             else
             {
-                App.ShowMessage("Failed to invite user");
+                App.ShowMessage("Failed to invite user", true);
             }
         }
 
@@ -541,13 +541,13 @@ namespace SyvaRa
             // reported as success.
             if (response == null || response["status"].ToString() == "error")
             {
-                App.ShowMessage("Failed to update members to this team");
+                App.ShowMessage("Failed to update members to this team", true);
 
                 return;
             }
             else if(response != null || response["status"].ToString() == "success")
             {
-                App.ShowMessage("Team settings updated");
+                App.ShowMessage("Team settings updated", true);
                 
               
             }

@@ -243,7 +243,7 @@ namespace SyvaRa
                 {
                     try
                     {
-                        webClient.DownloadString("http://app.vault-service.example");
+                        webClient.DownloadString(Constants.Instance.URI_BASE);
                         return true;
                     }
                     catch (Exception)

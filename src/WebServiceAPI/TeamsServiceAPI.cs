@@ -1508,8 +1508,8 @@ namespace SyvaRa.WebServiceAPI
         public static async Task<JObject> InviteUser(string email, Team team, bool isOrgAdmin, int googleApps=-1)
         {
             // The "teams" property is a single object, not an array, carrying one team's id and
-            // its admin flag as "1" or "0".
-            JObject teamJSON = new JObject(
+            // its admin flag as "1" or "0"; an invitation without a team sends "teams": null.
+            JObject teamJSON = team == null ? null : new JObject(
                 new JProperty("id", team.Id),
                 new JProperty("is_admin", team.IsAdmin ? "1" : "0"));
 

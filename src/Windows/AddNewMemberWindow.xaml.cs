@@ -18,6 +18,7 @@ namespace SyvaRa.Windows
         public AddNewMemberWindow()
         {
             InitializeComponent();
+            AllTeamsListBox.ItemsSource = User.Instance.MyTeams;
         }
 
         private void CancelInviteDialog_Click(object sender, RoutedEventArgs e)
@@ -35,15 +36,16 @@ namespace SyvaRa.Windows
                 syvaRaList.Add(Convert.ToString(team.Id));
             }
             Mouse.OverrideCursor = Cursors.Wait;
-            JObject response = await TeamsServiceAPI.InviteUser(emails[0], null, MakeAdminBtn.IsChecked.Value);
+            JObject response = await TeamsServiceAPI.InviteUser(emails[0], AllTeamsListBox.SelectedItem as Team, MakeAdminBtn.IsChecked.Value);
             Mouse.OverrideCursor = null;
             if (response != null) {
-                App.ShowMessage(response["response"].ToString());
+                App.ShowMessage(response["response"].ToString(), true);
                 InviteEmail.Text = "";
+                DialogResult = true;
             }
 
             else {
-                App.ShowMessage("Failed to invite user");
+                App.ShowMessage("Failed to invite user", true);
             }
 
             IsEnabled = true;
