@@ -138,15 +138,6 @@ namespace MahApps.Metro.Controls
                 if (found != null)
                     return found;
             }
-            // Popups keep their content outside the visual tree; look there too.
-            var popup = parent as Popup;
-            if (popup != null && popup.Child != null)
-            {
-                var typedChild = popup.Child as T;
-                if (typedChild != null && (string.IsNullOrEmpty(childName) || (popup.Child is FrameworkElement && ((FrameworkElement)popup.Child).Name == childName)))
-                    return typedChild;
-                return FindChild<T>(popup.Child, childName);
-            }
             return null;
         }
     }
