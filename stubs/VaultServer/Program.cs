@@ -531,6 +531,10 @@ void Map(string method, string path, Func<Req, IResult> handler, bool signedIn)
         lock (store)
         {
             req.Session = ctx.Request.Headers["token"].FirstOrDefault() ?? ctx.Request.Cookies["pwdman_session"] ?? "";
+            // A session this service does not know (it was restarted, say) is taken on by the calls that
+            // sign in, so the client's sign-in after a 401 works with the token it holds.
+            if (!signedIn && req.Session.Length > 0)
+                store.Sessions.TryAdd(req.Session, null);
             if (!store.Sessions.TryGetValue(req.Session, out int? userId))
                 return Results.StatusCode((int)HttpStatusCode.Unauthorized);
             ctx.Response.Headers.Append("Set-Cookie", "pwdman_session=" + req.Session + "; path=/");
