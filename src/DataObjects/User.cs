@@ -58,7 +58,7 @@ namespace SyvaRa.DataObjects
         private ObservableCollection<Team> _myTeams = new ObservableCollection<Team>();
         public ObservableCollection<Team> MyTeams { get { return _myTeams; } set { Set(ref _myTeams, value, "MyTeams"); } }
 
-        public ObservableCollection<Member> Members { get; set; } = new ObservableCollection<Member>();
+        public ObservableCollection<Member> Members { get; set; }
 
         public Organization Organization { get; set; } = new Organization();
 
