@@ -62,13 +62,16 @@ namespace SyvaRa
             }
 
             JObject json = null;
-            if (!((App)Application.Current).IsInternetConnected && Settings.Default.IsOfflineEnabled)
+            bool offline = !((App)Application.Current).IsInternetConnected && Settings.Default.IsOfflineEnabled;
+            if (offline && Utils.GetPasswordHash(Password.Password) != (string)Settings.Default["OfflineData"])
             {
-                if (Utils.GetPasswordHash(Password.Password) != (string)Settings.Default["OfflineData"])
-                {
-                    App.ShowMessage("Incorrect email or password.", true);
-                    return;
-                }
+                App.ShowMessage("Incorrect email or password.", true);
+                return;
+            }
+
+            SetBusy(true);
+            if (offline)
+            {
                 User.Instance.email = Email.Text;
                 try
                 {
@@ -79,18 +82,13 @@ namespace SyvaRa
                     Log.Instance.WriteLine("SignInWindow - no offline sign-in for " + Email.Text + ": " + ex.Message);
                 }
             }
+            else if (IsGooglePasswordSignIn)
+                json = await TeamsServiceAPI.LoginWithGooglePassword(User.Instance.googleCode, Password.Password, true);
             else
-            {
-                SetBusy(true);
-                if (IsGooglePasswordSignIn)
-                    json = await TeamsServiceAPI.LoginWithGooglePassword(User.Instance.googleCode, Password.Password, true);
-                else
-                    json = await TeamsServiceAPI.Login(Email.Text, Password.Password);
-            }
+                json = await TeamsServiceAPI.Login(Email.Text, Password.Password);
 
             User.Instance.Password = Password.Password;
             var reply = new ErrorObj { Code = ErrorObj.ErrorCode.Success, Message = "" };
-            SetBusy(true);
             await User.Instance.ParseLoginResponse(reply, json);
             SetBusy(false);
 
