@@ -248,7 +248,7 @@ User("POST", "/v1/teams/users/all", r => Results.Json(new JsonObject
     }).ToArray())
 }));
 
-User("GET", "/v1/teams/{id}", r =>
+User("GET", "/v1/teams/{id:int}", r =>
 {
     var team = store.Teams.FirstOrDefault(t => t.Id == r.Id);
     if (team == null)
@@ -295,7 +295,7 @@ User("POST", "/v1/teams/update", r => WithTeam(r, Int(r.Body, "team_id"), team =
     return Success("Team renamed.");
 }));
 
-User("GET", "/v1/teams/delete/{id}", r => WithTeam(r, r.Id, team =>
+User("GET", "/v1/teams/delete/{id:int}", r => WithTeam(r, r.Id, team =>
 {
     store.Teams.Remove(team);
     foreach (var record in store.Records)
@@ -338,7 +338,7 @@ User("POST", "/v2/passwords/types/edit", r =>
     return type == null ? Error("Only your own record types can be edited.") : SaveType(r, type) ?? Success("Record type " + type.Name + " was saved.");
 });
 
-User("POST", "/v2/passwords/types/delete/{id}", r =>
+User("POST", "/v2/passwords/types/delete/{id:int}", r =>
 {
     var type = store.Types.FirstOrDefault(t => t.Id == r.Id && t.UserId == r.Me.Id && !t.Deleted);
     if (type == null)
@@ -436,7 +436,7 @@ User("POST", "/v1/passwords/comments/new", r => WithRecord(r, Int(r.Body, "recor
     return Results.Json(new JsonObject { ["status"] = "success", ["comments"] = record.Comments.DeepClone() });
 }));
 
-User("GET", "/v1/activity/record/{id}", r => WithRecord(r, r.Id, record =>
+User("GET", "/v1/activity/record/{id:int}", r => WithRecord(r, r.Id, record =>
     Results.Json(new JsonObject { ["status"] = "success", ["response"] = record.Activity.DeepClone() })));
 
 User("POST", "/v1/passwords/onetime/create", r => WithRecord(r, Int(r.Body, "record_id"), record =>
@@ -472,7 +472,7 @@ User("POST", "/v2/passwords/attachments", r => WithRecord(r, Int(r.Form, "record
     return Success("Attachment saved.");
 }));
 
-User("GET", "/v1/passwords/file/{id}", r =>
+User("GET", "/v1/passwords/file/{id:int}", r =>
 {
     var record = store.Records.FirstOrDefault(x => x.Files.Any(f => f.Id == r.Id) && store.CanSee(x, r.Me));
     if (record == null)
@@ -485,7 +485,7 @@ User("GET", "/v1/passwords/file/{id}", r =>
 User("POST", "/v1/passwords/update/field", r =>
 {
     bool multipart = r.Form != null;
-    int id = multipart ? Int(r.Form, "pk") : int.Parse(Str(r.Body, "pk"));
+    int id = multipart ? Int(r.Form, "pk") : Int(r.Body, "pk");
     return WithRecord(r, id, record =>
     {
         if (!multipart)
