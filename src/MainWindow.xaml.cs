@@ -30,11 +30,6 @@ namespace SyvaRa
             TeamsServiceAPI.refCallbackCriticalAuthError = this;
         }
 
-        private static bool IsOffline
-        {
-            get { return Settings.Default.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected; }
-        }
-
         private async void MetroWindow_Loaded(object sender, RoutedEventArgs e)
         {
             App.SendAnalyticsScreenView("MainWindow");
@@ -61,7 +56,7 @@ namespace SyvaRa
         /// </summary>
         public async Task LoadTemplates()
         {
-            JObject json = IsOffline ? await OfflineDataManager.GetAllTemplates() : await TeamsServiceAPI.GetRecordTypes();
+            JObject json = Utils.IsOfflineMode() ? await OfflineDataManager.GetAllTemplates() : await TeamsServiceAPI.GetRecordTypes();
             if (json == null || json["response"] == null)
                 return;
             User.Instance.TemplatesJson = json;
@@ -77,7 +72,7 @@ namespace SyvaRa
         public async Task RefreshfromServer()
         {
             ShowGlobalProgress(true);
-            JObject json = IsOffline ? await OfflineDataManager.GetAllRecords() : await TeamsServiceAPI.GetAllRecords();
+            JObject json = Utils.IsOfflineMode() ? await OfflineDataManager.GetAllRecords() : await TeamsServiceAPI.GetAllRecords();
             JSONParser.Parse(json, (all, my, shared, favorite) => RecordLists = new[] { all, my, shared, favorite });
             ShowSelectedList();
             ShowGlobalProgress(false);

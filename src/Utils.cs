@@ -258,6 +258,14 @@ namespace SyvaRa
             }
         }
 
+        /// <summary>
+        /// True when the service cannot be reached and the offline copy is to be used instead.
+        /// </summary>
+        internal static bool IsOfflineMode()
+        {
+            return Settings.Default.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected;
+        }
+
         internal static string GetTempPath()
         {
             string path = Path.GetTempPath();

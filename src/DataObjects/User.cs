@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using Newtonsoft.Json.Linq;
 using SyvaRa.WebServiceAPI;
 
@@ -107,7 +106,7 @@ namespace SyvaRa.DataObjects
             AllowPersonalRecords = (int)jOrg["allow_personal_records"];
 
             JObject orgDetails;
-            if (Properties.Settings.Default.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected)
+            if (Utils.IsOfflineMode())
             {
                 orgDetails = JObject.Parse(OfflineDataManager.GetOrganizationDetails());
                 MyTeamsJson = JObject.Parse(OfflineDataManager.GetTeams());

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using Newtonsoft.Json.Linq;
 using SyvaRa.WebServiceAPI;
 
@@ -22,7 +21,7 @@ namespace SyvaRa.DataObjects
         public async Task<object> GetOrganizationUsers()
         {
             JObject response;
-            if (Properties.Settings.Default.IsOfflineEnabled && !((App)Application.Current).IsInternetConnected)
+            if (Utils.IsOfflineMode())
                 response = JObject.Parse(OfflineDataManager.GetOrganizationDetails());
             else
                 response = await TeamsServiceAPI.GetOrganizationDetails();

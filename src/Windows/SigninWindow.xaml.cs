@@ -62,7 +62,7 @@ namespace SyvaRa
             }
 
             JObject json = null;
-            bool offline = !((App)Application.Current).IsInternetConnected && Settings.Default.IsOfflineEnabled;
+            bool offline = Utils.IsOfflineMode();
             if (offline && Utils.GetPasswordHash(Password.Password) != (string)Settings.Default["OfflineData"])
             {
                 App.ShowMessage("Incorrect email or password.", true);
