@@ -26,10 +26,10 @@ namespace SyvaRa
         private bool IsSignIn;
 
         /// <summary>
-        /// Set from the validated ID token's subject on the worker thread; stays null when the
+        /// Set from the validated ID token's subject on the worker thread; stays empty when the
         /// token is empty or validation yields nothing.
         /// </summary>
-        public string GoogleUserId;
+        public string GoogleUserId = "";
 
         public void ShowIndicator()
         {

@@ -21,10 +21,11 @@ namespace SyvaRa
 namespace SyvaRa.WebServiceAPI
 {
     /// <summary>
-    /// Told when the service answers 401, before the request is sent again.
+    /// Told when the service answers 401; the request is sent again only when it returns true
+    /// (signing in again succeeded).
     /// </summary>
     interface IUnauthorizedCallback
     {
-        Task OnUnauthorized();
+        Task<bool> OnUnauthorized();
     }
 }

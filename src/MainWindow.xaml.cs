@@ -21,6 +21,7 @@ namespace SyvaRa
     public partial class MainWindow : MetroWindow, ICallacks, ICallbackCriticalAuthError
     {
         private ObservableCollection<Record>[] RecordLists = new ObservableCollection<Record>[4];
+        private bool SessionEnded;
 
         public MainWindow()
         {
@@ -41,6 +42,8 @@ namespace SyvaRa
 
         private void MetroWindow_Closing(object sender, CancelEventArgs e)
         {
+            if (SessionEnded)
+                return;
             e.Cancel = !RecordDetails.SaveRecordIfModified();
         }
 
@@ -178,9 +181,17 @@ namespace SyvaRa
             Close();
         }
 
-        public async void OnCriticalAuthError()
+        /// <summary>
+        /// Signing in again failed: back to the sign-in window once, without calling the service,
+        /// however many requests failed together.
+        /// </summary>
+        public void OnCriticalAuthError()
         {
-            await SignOut();
+            if (SessionEnded)
+                return;
+            SessionEnded = true;
+            Utils.clearSettingsProperties();
+            ShowSignIn();
         }
 
         #region ICallacks

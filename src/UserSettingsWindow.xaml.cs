@@ -16,7 +16,8 @@ namespace SyvaRa
         public UserSettingsWindow()
         {
             InitializeComponent();
-            
+            NameTextBox.Text = DataObjects.User.Instance.name;
+            EmailTextBox.Text = DataObjects.User.Instance.email;
             OfflineCheckbox.IsChecked = Properties.Settings.Default.IsOfflineEnabled;
 
             IsWindowInitialized = true;

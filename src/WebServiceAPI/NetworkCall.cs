@@ -193,7 +193,7 @@ namespace SyvaRa.WebServiceAPI
                         // handler runs outside it; each retry starts over with a client from the
                         // pool and the current token and cookie.
                         int Result = await HandleWebException(StatusCode, StatusMessage, Response);
-                        // HandleWebException returns 401 after the unauthorized callback has run,
+                        // HandleWebException returns 401 after signing in again succeeded,
                         // and 12, 14 or 16 for keep-alive failure, timeout and unknown error; only
                         // these repeat the request, every other result ends the loop and the
                         // method returns "".
@@ -427,12 +427,12 @@ namespace SyvaRa.WebServiceAPI
                     if (response != null)
                     {
                         // The callback is awaited before 401 is returned, so the retry in the
-                        // caller runs only after it has finished. A protocol error with no
-                        // response body falls through to 0 and ends the retry.
+                        // caller runs only after it has signed in again; a failed sign-in, like a
+                        // protocol error with no response body, falls through to 0 and ends the retry.
                         if (((HttpWebResponse)response).StatusCode == HttpStatusCode.Unauthorized)
                         {
-                            await UnauthorizedCallback.OnUnauthorized();
-                            return 401;
+                            if (await UnauthorizedCallback.OnUnauthorized())
+                                return 401;
                         }
                         else
                         {

@@ -1681,9 +1681,9 @@ namespace SyvaRa.WebServiceAPI
         /// Called when a request comes back unauthorized. It signs in again with the stored
         /// credentials. Users with a stored Google code take the Google-password path, and everyone
         /// else takes the plain email/password login. A reply counts as a failure when it is null,
-        /// has no values, or has no "user" member.
+        /// has no values, or has no "user" member. Returns whether signing in again succeeded.
         /// </summary>
-        public async Task OnUnauthorized()
+        public async Task<bool> OnUnauthorized()
         {
             JObject json = null;
             if (User.Instance.googleCode != null && User.Instance.googleCode.Length > 0)
@@ -1706,7 +1706,9 @@ namespace SyvaRa.WebServiceAPI
                 // refCallbackCriticalAuthError must be assigned before any re-sign-in can fail,
                 // because this call has no null check.
                 refCallbackCriticalAuthError.OnCriticalAuthError();
+                return false;
             }
+            return true;
         }
         #endregion
 

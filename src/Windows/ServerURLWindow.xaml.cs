@@ -23,7 +23,7 @@ namespace SyvaRa.Windows
       {
         Settings.Default.Hostname = "";
         Settings.Default.Save();
-        Constants.Instance.URI_HOST = Constants.URI_HOST_SYVARA;
+        Constants.Instance.URI_HOST = Constants.DEFAULT_URI_HOST_SYVARA;
         this.Close();
       }
 
