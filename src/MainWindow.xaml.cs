@@ -21,7 +21,7 @@ namespace SyvaRa
     public partial class MainWindow : MetroWindow, ICallacks, ICallbackCriticalAuthError
     {
         private ObservableCollection<Record>[] RecordLists = new ObservableCollection<Record>[4];
-        private bool SessionEnded;
+        private bool SessionEnded, SaveAsked;
 
         public MainWindow()
         {
@@ -29,6 +29,12 @@ namespace SyvaRa
             Custom.RecordDetailsControl.callbacks = this;
             RecordDetails.Owner = this;
             TeamsServiceAPI.refCallbackCriticalAuthError = this;
+            // The details and their toolbar are shown only while a record, or a new one, is in them.
+            RecordDetails.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "CurrentRecord")
+                    RecordDetails.Visibility = RecordDetails.CurrentRecord == null ? Visibility.Hidden : Visibility.Visible;
+            };
         }
 
         private async void MetroWindow_Loaded(object sender, RoutedEventArgs e)
@@ -40,11 +46,20 @@ namespace SyvaRa
                 Utils.CacheData();
         }
 
-        private void MetroWindow_Closing(object sender, CancelEventArgs e)
+        /// <summary>
+        /// A save chosen in the unsaved-changes question cancels this close; the window closes
+        /// once the save has succeeded.
+        /// </summary>
+        private async void MetroWindow_Closing(object sender, CancelEventArgs e)
         {
-            if (SessionEnded)
+            if (SessionEnded || SaveAsked)
                 return;
-            e.Cancel = !RecordDetails.SaveRecordIfModified();
+            var answer = RecordDetails.SaveRecordIfModified();
+            e.Cancel = !answer.IsCompleted || !answer.Result;
+            if (answer.IsCompleted || !await answer)
+                return;
+            SaveAsked = true;
+            Close();
         }
 
         public void ShowGlobalProgress(bool show)
@@ -97,15 +112,15 @@ namespace SyvaRa
         private async void RecordsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var record = RecordsList.SelectedItem as Record;
-            if (record == null || RecordsList.SelectedItems.Count != 1 || !RecordDetails.SaveRecordIfModified())
+            if (record == null || RecordsList.SelectedItems.Count != 1 || !await RecordDetails.SaveRecordIfModified())
                 return;
             RecordDetails.IsEditing = false;
             await RecordDetails.ShowRecord(record, null);
         }
 
-        private void NewRecordBtn_Click(object sender, RoutedEventArgs e)
+        private async void NewRecordBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (!RecordDetails.SaveRecordIfModified())
+            if (!await RecordDetails.SaveRecordIfModified())
                 return;
             RecordDetails.TypesCombo.SelectedIndex = -1;
             RecordDetails.CurrentRecord = new Record();
@@ -168,6 +183,10 @@ namespace SyvaRa
 
         private async Task SignOut()
         {
+            // Asked before signing out, so a save still has the session.
+            if (!await RecordDetails.SaveRecordIfModified())
+                return;
+            SaveAsked = true;
             await TeamsServiceAPI.Logout();
             Utils.clearSettingsProperties();
             ShowSignIn();
@@ -234,10 +253,16 @@ namespace SyvaRa
             await RefreshfromServer();
         }
 
+        /// <summary>
+        /// The copy keeps its record's type: the combo shows it without putting the type's
+        /// template over the copied fields.
+        /// </summary>
         public void OnDupicateRecord(Record record)
         {
-            RecordDetails.TypesCombo.SelectedIndex = -1;
             RecordDetails.CurrentRecord = record;
+            RecordDetails.TypesCombo.SelectionChanged -= RecordDetails.TypesCombo_SelectionChanged;
+            RecordDetails.TypesCombo.SelectedItem = RecordDetails.RecordTypeList.FirstOrDefault(t => t.Id == record.TypeId);
+            RecordDetails.TypesCombo.SelectionChanged += RecordDetails.TypesCombo_SelectionChanged;
             StartEditing();
         }
 

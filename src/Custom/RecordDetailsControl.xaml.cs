@@ -837,9 +837,10 @@ namespace SyvaRa.Custom
 
         /// <summary>
         /// Returns false only when Cancel is chosen. Choosing No discards the changes and returns
-        /// true. An unsaved new record (Id 0) always asks.
+        /// true. An unsaved new record (Id 0) always asks. The save is awaited, so its service
+        /// calls can come back on the UI thread.
         /// </summary>
-        internal bool SaveRecordIfModified()
+        internal async Task<bool> SaveRecordIfModified()
         {
             if (this.IsEditing)
             {
@@ -849,7 +850,7 @@ namespace SyvaRa.Custom
                     if (result == MessageBoxResult.Cancel)
                         return false;
                     else if (result == MessageBoxResult.Yes)
-                        return SaveRecord().Result;
+                        return await SaveRecord();
                 }
             }
             return true;
@@ -1174,7 +1175,9 @@ namespace SyvaRa.Custom
                 if (element != null)
                 {
                     TextBox valueBox = TreeHelper.FindChild<TextBox>(element, "Value");
-                    CurrentRecord.Fields[i].Value = valueBox.Text.Trim();
+                    // A masked box keeps the field's value; the mask is not a value.
+                    if (valueBox.Text != Constants.PasswordMaskStr)
+                        CurrentRecord.Fields[i].Value = valueBox.Text.Trim();
                 }
             }        
         }
@@ -1513,7 +1516,8 @@ namespace SyvaRa.Custom
                 Popup popupShowHide = TreeHelper.FindChild<Popup>(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(showHideBtn))), "ShowHidePopup");
                 popupShowHide.IsOpen = true;
                 String oldValue = valueBox.Text;
-                field.Value = oldValue;
+                if (oldValue != Constants.PasswordMaskStr)
+                    field.Value = oldValue;
             }
         }
 
@@ -1631,7 +1635,7 @@ namespace SyvaRa.Custom
 
         /// <summary>
         /// The box text alone decides the action: if it shows the mask string the value is
-        /// revealed, and any other text gets masked.
+        /// revealed, and any other text is kept as the value and masked.
         /// </summary>
         private void Unmask_Click(object sender, RoutedEventArgs e)
         {
@@ -1646,6 +1650,8 @@ namespace SyvaRa.Custom
             else
             {
                 unmaskbtn.Content = "Show";
+                // The shown value may have been edited; it is kept before the box is masked.
+                field.Value = valueBox.Text.Trim();
                 valueBox.Text = Constants.PasswordMaskStr;
             }
         }
