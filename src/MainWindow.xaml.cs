@@ -92,6 +92,8 @@ namespace SyvaRa
             ShowGlobalProgress(true);
             JObject json = Utils.IsOfflineMode() ? await OfflineDataManager.GetAllRecords() : await TeamsServiceAPI.GetAllRecords();
             JSONParser.Parse(json, (all, my, shared, favorite) => RecordLists = new[] { all, my, shared, favorite });
+            foreach (var record in RecordLists[0])
+                record.LoadIcon();
             ShowSelectedList();
             ShowGlobalProgress(false);
         }

@@ -390,6 +390,8 @@ namespace SyvaRa.Custom
             {//Clear activity list
                 if (RecordActivityList != null)
                     RecordActivityList.Clear();
+                MentionedMembers.Clear();
+                MentionedTeams.Clear();
 
                 OriginalRecord = RecordToShow;
                 if (OriginalRecord != null)
@@ -399,6 +401,7 @@ namespace SyvaRa.Custom
                     OriginalRecord = await GetRecord(OriginalRecord.Id, OriginalRecord.OrgId > 0);
                     if (OriginalRecord == null)
                         return;
+                    OriginalRecord.LoadIcon();
                         
                     IsIconChangedByUser = false;
                     IsIconChangedByAPI = false;
@@ -456,6 +459,34 @@ namespace SyvaRa.Custom
         private void CopyLinkBtn_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Clipboard.SetText(LinkText.Text);
+        }
+
+        private void OneTimeShareCancelBtn_Click(object sender, RoutedEventArgs e)
+        {
+            ShareOneTimePopup.IsOpen = false;
+        }
+
+        /// <summary>
+        /// Outside edit mode the toggle marks the shown record at once and the lists reload; while
+        /// editing, the flag is saved with the record.
+        /// </summary>
+        private async void MakeFavoriteBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsEditing)
+                return;
+            JObject respJson = null;
+            if (((App)Application.Current).IsInternetConnected)
+                respJson = await WebServiceAPI.TeamsServiceAPI.MakeFavorite(CurrentRecord.Id, CurrentRecord.IsFavorite);
+            else
+                App.ShowMessage("FeatureNotAvailable", false);
+            if ((respJson == null) || (respJson["status"].ToString() != "success"))
+            {
+                CurrentRecord.IsFavorite = !CurrentRecord.IsFavorite;
+                if (respJson != null)
+                    App.ShowMessage(respJson["response"].ToString(), true);
+                return;
+            }
+            callbacks.OnRefreshFromServer();
         }
 
         /// <summary>
@@ -823,6 +854,9 @@ namespace SyvaRa.Custom
             if ((respJson != null) && (respJson["status"] != null) && (respJson["status"].ToString() == "success"))
             {
                 CurrentRecord.Comments.Parse(respJson["comments"].ToString());
+                // The mentions were notified with this comment; the next one starts without them.
+                MentionedMembers.Clear();
+                MentionedTeams.Clear();
                 NewComment.Text = "";
                 NewComment.IsEnabled = true;
                 CommentsScroll.ScrollToBottom();
@@ -1738,7 +1772,9 @@ namespace SyvaRa.Custom
         /// </summary>
         private async void ShareTeams_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CurrentRecord != null)
+            // Only a selection the user makes in the open popup counts; a new record's list drops
+            // the selection while the popup is closed.
+            if (CurrentRecord != null && TeamsListPopup.IsOpen)
             {
                 if (IsEditing)
                 {
@@ -1837,7 +1873,7 @@ namespace SyvaRa.Custom
         /// </summary>
         private async void ShareMembers_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CurrentRecord != null)
+            if (CurrentRecord != null && UsersListPopup.IsOpen)
             {
                 if (IsEditing)
                 {

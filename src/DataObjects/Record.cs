@@ -1,6 +1,8 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace SyvaRa.DataObjects
 {
@@ -106,6 +108,16 @@ namespace SyvaRa.DataObjects
             Creator.Name = source.Creator.Name;
             Creator.ProfilePic = source.Creator.ProfilePic;
             return this;
+        }
+
+        /// <summary>
+        /// Loads Icon from StrIconUri, where the parser left the bundled logo; an address that is
+        /// not one keeps the logo.
+        /// </summary>
+        internal void LoadIcon()
+        {
+            if (Uri.TryCreate(StrIconUri, UriKind.Absolute, out Uri uri))
+                Icon = new BitmapImage(uri);
         }
 
         /// <summary>

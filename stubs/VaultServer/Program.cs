@@ -138,7 +138,7 @@ app.MapGet("/onetime/{token}", (string token) =>
 app.MapGet("/upload/images/{**path}", (string path) =>
 {
     lock (store)
-        return store.Icons.TryGetValue(path, out var data) ? Results.Bytes(data, "image/png") : Results.NotFound();
+        return store.Icons.TryGetValue(Path.GetFileName(path), out var data) ? Results.Bytes(data, "image/png") : Results.NotFound();
 });
 
 // ---- the signed-in user ----
@@ -403,8 +403,19 @@ User("POST", "/v2/passwords/delete", r =>
     return Success(records.Count == 1 ? "Record deleted." : records.Count + " records deleted.");
 });
 
-User("POST", "/v1/passwords/update/teams", r => ForRecords(r, record => record.Teams = Ints(r.Body["value"]).Where(id => store.Teams.Any(t => t.Id == id)).ToHashSet()));
-User("POST", "/v1/passwords/update/editors", r => ForRecords(r, record => record.Editors = Ints(r.Body["value"]).Where(id => store.Account(id) != null && id != record.UserId).ToHashSet()));
+User("POST", "/v1/passwords/update/teams", r => ForRecords(r, record => record.Teams = KeptTeams(record, r.Me, r.Body["value"])));
+User("POST", "/v1/passwords/update/editors", r => ForRecords(r, record => record.Editors = KeptEditors(record, r.Me, r.Body["value"])));
+
+User("POST", "/v1/passwords/favorite/create", r => WithRecord(r, Int(r.Body, "record_id"), record =>
+{
+    record.FavoriteOf.Add(r.Me.Id);
+    return Success("Added to favorites.");
+}));
+User("POST", "/v1/passwords/favorite/delete", r => WithRecord(r, Int(r.Body, "record_id"), record =>
+{
+    record.FavoriteOf.Remove(r.Me.Id);
+    return Success("Removed from favorites.");
+}));
 
 User("POST", "/v2/passwords/share", r =>
 {
@@ -439,8 +450,12 @@ User("POST", "/v1/passwords/comments/new", r => WithRecord(r, Int(r.Body, "recor
 User("GET", "/v1/activity/record/{id:int}", r => WithRecord(r, r.Id, record =>
     Results.Json(new JsonObject { ["status"] = "success", ["response"] = record.Activity.DeepClone() })));
 
-User("POST", "/v1/passwords/onetime/create", r => WithRecord(r, Int(r.Body, "record_id"), record =>
+User("POST", "/v1/passwords/onetime/create", r =>
 {
+    // The client reads "message" in both outcomes.
+    var record = store.Records.FirstOrDefault(x => x.Id == Int(r.Body, "record_id") && store.CanSee(x, r.Me));
+    if (record == null)
+        return Results.Json(new JsonObject { ["status"] = "error", ["response"] = "The record was not found.", ["message"] = "The record was not found." });
     var emails = (r.Body["email"] as JsonArray ?? new JsonArray()).Select(e => (string)e).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
     string token = Store.NewToken();
     store.OneTimeLinks[token] = record.Id;
@@ -453,7 +468,7 @@ User("POST", "/v1/passwords/onetime/create", r => WithRecord(r, Int(r.Body, "rec
         ["status"] = "success", ["link"] = link,
         ["message"] = emails.Count == 0 ? "The link works once." : "The link was sent to " + string.Join(", ", emails) + "."
     });
-}));
+});
 
 User("POST", "/v2/passwords/attachments", r => WithRecord(r, Int(r.Form, "record_id"), record =>
 {
@@ -500,7 +515,8 @@ User("POST", "/v1/passwords/update/field", r =>
         string name = store.NextId() + Path.GetExtension(file.FileName);
         using var data = new MemoryStream();
         file.CopyTo(data);
-        store.Icons[(record.Shared ? "organization/" + Store.OrgId + "/" : "user/") + name] = data.ToArray();
+        // Kept by file name: the client's folder (user/ or organization/<id>/) follows the record's sharing.
+        store.Icons[name] = data.ToArray();
         record.Image = name;
         record.CdnIcon = false;
         return Success("Icon saved.");
@@ -616,6 +632,15 @@ IResult ForRecords(Req r, Action<VaultRecord> change)
     return Success("Sharing updated.");
 }
 
+// The client leaves the signed-in user out of a record's members and shows only their own teams: an editor
+// who is not the creator stays one, and teams outside the sender's teams/users/all list stay.
+HashSet<int> KeptEditors(VaultRecord record, Account me, JsonNode sent) =>
+    Ints(sent).Where(id => store.Account(id) != null && id != record.UserId)
+        .Concat(record.Editors.Where(id => id == me.Id && id != record.UserId)).ToHashSet();
+HashSet<int> KeptTeams(VaultRecord record, Account me, JsonNode sent) =>
+    Ints(sent).Where(id => store.Teams.Any(t => t.Id == id))
+        .Concat(record.Teams.Where(id => !store.TeamsOf(me).Any(t => t.Id == id))).ToHashSet();
+
 IResult SaveType(Req r, RecordType type)
 {
     string name = Str(r.Body, "name").Trim();
@@ -645,8 +670,8 @@ void SaveRecord(Req r, VaultRecord record, List<JsonNode> sent)
     record.Note = Str(r.Body, "note");
     record.RemindAt = r.Body["remind_at"] == null ? null : Str(r.Body, "remind_at");
     if (Int(r.Body, "favorite") == 1) record.FavoriteOf.Add(r.Me.Id); else record.FavoriteOf.Remove(r.Me.Id);
-    record.Teams = Ints(r.Body["teams"]).Where(id => store.Teams.Any(t => t.Id == id)).ToHashSet();
-    record.Editors = Ints(r.Body["editors"]).Where(id => store.Account(id) != null && id != record.UserId).ToHashSet();
+    record.Teams = KeptTeams(record, r.Me, r.Body["teams"]);
+    record.Editors = KeptEditors(record, r.Me, r.Body["editors"]);
     record.Shared = record.Teams.Count > 0 || record.Editors.Count > 0;
     var oldTags = record.Tags;
     record.Tags = Str(r.Body, "tags").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).Distinct()
