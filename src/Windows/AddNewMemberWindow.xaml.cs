@@ -36,7 +36,11 @@ namespace SyvaRa.Windows
                 syvaRaList.Add(Convert.ToString(team.Id));
             }
             Mouse.OverrideCursor = Cursors.Wait;
-            JObject response = await TeamsServiceAPI.InviteUser(emails[0], AllTeamsListBox.SelectedItem as Team, MakeAdminBtn.IsChecked.Value);
+            // The listed team's IsAdmin is the signed-in user's own role; the invitee joins as a
+            // member, since the window has no team-admin choice.
+            Team selectedTeam = AllTeamsListBox.SelectedItem as Team;
+            Team inviteTeam = selectedTeam == null ? null : new Team { Id = selectedTeam.Id, IsAdmin = false };
+            JObject response = await TeamsServiceAPI.InviteUser(emails[0], inviteTeam, MakeAdminBtn.IsChecked.Value);
             Mouse.OverrideCursor = null;
             if (response != null) {
                 App.ShowMessage(response["response"].ToString(), true);

@@ -218,11 +218,13 @@ User("POST", "/v2/users/invite", r =>
         team.Members[member.Id] = Str(teamNode, "is_admin") == "1";
         return Success(member.Name + " was added to " + team.Name + ".");
     }
+    // A re-invitation with no team keeps the teams the invitation had.
+    var earlier = store.Invitations.FirstOrDefault(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
     store.Invitations.RemoveAll(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
     store.Invitations.Add(new Invitation
     {
         Email = email, IsAdmin = Str(r.Body, "is_admin") == "1",
-        Teams = team == null ? "[]" : new JsonObject { ["id"] = team.Id.ToString(), ["is_admin"] = Str(teamNode, "is_admin") }.ToJsonString()
+        Teams = team == null ? earlier?.Teams ?? "[]" : new JsonObject { ["id"] = team.Id.ToString(), ["is_admin"] = Str(teamNode, "is_admin") }.ToJsonString()
     });
     Mail(email, "Invitation to " + store.OrgName, r.Me.Name + " invites you to " + store.OrgName + (team == null ? "" : ", team " + team.Name) + ". Sign up with this e-mail.");
     return Success("Invitation sent to " + email + ".");
@@ -236,17 +238,22 @@ User("POST", "/v1/users/invite/delete", r =>
 
 // ---- teams ----
 
-User("POST", "/v1/teams/users/all", r => Results.Json(new JsonObject
+// The teams of the user asked for (TeamAccessWindow asks for a member's), the signed-in user's without one.
+User("POST", "/v1/teams/users/all", r =>
 {
-    ["status"] = "success",
-    ["teams"] = new JsonArray(store.TeamsOf(r.Me).Select(t => (JsonNode)new JsonObject
+    var user = store.Account(Int(r.Body, "user_id")) ?? r.Me;
+    return Results.Json(new JsonObject
     {
-        ["id"] = t.Id, ["name"] = t.Name, ["userCount"] = t.Members.Count,
-        ["recordCount"] = store.Records.Count(x => x.Teams.Contains(t.Id)),
-        ["is_creator"] = t.CreatorId == r.Me.Id ? 1 : 0,
-        ["is_admin"] = r.Me.IsAdmin || t.Members.GetValueOrDefault(r.Me.Id) ? 1 : 0
-    }).ToArray())
-}));
+        ["status"] = "success",
+        ["teams"] = new JsonArray(store.TeamsOf(user).Select(t => (JsonNode)new JsonObject
+        {
+            ["id"] = t.Id, ["name"] = t.Name, ["userCount"] = t.Members.Count,
+            ["recordCount"] = store.Records.Count(x => x.Teams.Contains(t.Id)),
+            ["is_creator"] = t.CreatorId == user.Id ? 1 : 0,
+            ["is_admin"] = user.IsAdmin || t.Members.GetValueOrDefault(user.Id) ? 1 : 0
+        }).ToArray())
+    });
+});
 
 User("GET", "/v1/teams/{id:int}", r =>
 {
@@ -303,10 +310,13 @@ User("GET", "/v1/teams/delete/{id:int}", r => WithTeam(r, r.Id, team =>
     return Success("Team " + team.Name + " was deleted.");
 }));
 
+// TeamSettingsWindow sends the team's whole member list: it replaces the members, and the creator stays.
 User("POST", "/v2/teams/users/add", r => WithTeam(r, Int(r.Body, "team_id"), team =>
 {
+    var members = team.Members.Where(m => m.Key == team.CreatorId).ToDictionary(m => m.Key, m => m.Value);
     foreach (var m in (r.Body["members"] as JsonArray ?? new JsonArray()).Where(m => store.Account(Int(m, "user_id")) != null))
-        team.Members[Int(m, "user_id")] = Str(m, "is_admin") == "1";
+        members[Int(m, "user_id")] = Str(m, "is_admin") == "1";
+    team.Members = members;
     return Success("Team members updated.");
 }));
 
