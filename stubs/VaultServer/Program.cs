@@ -460,12 +460,9 @@ User("POST", "/v1/passwords/comments/new", r => WithRecord(r, Int(r.Body, "recor
 User("GET", "/v1/activity/record/{id:int}", r => WithRecord(r, r.Id, record =>
     Results.Json(new JsonObject { ["status"] = "success", ["response"] = record.Activity.DeepClone() })));
 
-User("POST", "/v1/passwords/onetime/create", r =>
+// The client reads "message" in both outcomes.
+User("POST", "/v1/passwords/onetime/create", r => WithRecord(r, Int(r.Body, "record_id"), record =>
 {
-    // The client reads "message" in both outcomes.
-    var record = store.Records.FirstOrDefault(x => x.Id == Int(r.Body, "record_id") && store.CanSee(x, r.Me));
-    if (record == null)
-        return Results.Json(new JsonObject { ["status"] = "error", ["response"] = "The record was not found.", ["message"] = "The record was not found." });
     var emails = (r.Body["email"] as JsonArray ?? new JsonArray()).Select(e => (string)e).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
     string token = Store.NewToken();
     store.OneTimeLinks[token] = record.Id;
@@ -478,7 +475,7 @@ User("POST", "/v1/passwords/onetime/create", r =>
         ["status"] = "success", ["link"] = link,
         ["message"] = emails.Count == 0 ? "The link works once." : "The link was sent to " + string.Join(", ", emails) + "."
     });
-});
+}, message => Results.Json(new JsonObject { ["status"] = "error", ["response"] = message, ["message"] = message })));
 
 User("POST", "/v2/passwords/attachments", r => WithRecord(r, Int(r.Form, "record_id"), record =>
 {
@@ -617,11 +614,11 @@ IResult ChangeTeams(Req r, Action<Team, int> change)
     return Success("Teams updated.");
 }
 
-IResult WithRecord(Req r, int id, Func<VaultRecord, IResult> action)
+IResult WithRecord(Req r, int id, Func<VaultRecord, IResult> action, Func<string, IResult> error = null)
 {
     var record = store.Records.FirstOrDefault(x => x.Id == id);
     if (record == null || !store.CanSee(record, r.Me))
-        return Error("The record was not found.");
+        return (error ?? Error)("The record was not found.");
     return action(record);
 }
 
