@@ -21,7 +21,7 @@ namespace SyvaRa
     public partial class MainWindow : MetroWindow, ICallacks, ICallbackCriticalAuthError
     {
         private ObservableCollection<Record>[] RecordLists = new ObservableCollection<Record>[4];
-        private bool SessionEnded, SaveAsked;
+        private bool SessionEnded, SaveAsked, SelectingInCode;
 
         public MainWindow()
         {
@@ -85,7 +85,8 @@ namespace SyvaRa
         }
 
         /// <summary>
-        /// Reloads the four record lists and shows the one whose tab is selected.
+        /// Reloads the four record lists and shows the one whose tab is selected. The record in the
+        /// details stays selected and, unless it is being edited, is shown as the service now has it.
         /// </summary>
         public async Task RefreshfromServer()
         {
@@ -95,7 +96,25 @@ namespace SyvaRa
             foreach (var record in RecordLists[0])
                 record.LoadIcon();
             ShowSelectedList();
+            var shown = RecordDetails.CurrentRecord;
+            if (shown != null && shown.Id != 0)
+            {
+                var listed = SelectInList(shown.Id);
+                if (listed != null && !RecordDetails.IsEditing)
+                    await RecordDetails.ShowRecord(listed, null);
+            }
             ShowGlobalProgress(false);
+        }
+
+        /// <summary>
+        /// Selects the listed record with this id without starting RecordsList_SelectionChanged.
+        /// </summary>
+        private Record SelectInList(int id)
+        {
+            SelectingInCode = true;
+            RecordsList.SelectedItem = RecordsList.Items.Cast<Record>().FirstOrDefault(r => r.Id == id);
+            SelectingInCode = false;
+            return RecordsList.SelectedItem as Record;
         }
 
         private void ShowSelectedList()
@@ -114,10 +133,11 @@ namespace SyvaRa
         private async void RecordsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var record = RecordsList.SelectedItem as Record;
-            if (record == null || RecordsList.SelectedItems.Count != 1 || !await RecordDetails.SaveRecordIfModified())
+            if (SelectingInCode || record == null || RecordsList.SelectedItems.Count != 1 || !await RecordDetails.SaveRecordIfModified())
                 return;
             RecordDetails.IsEditing = false;
-            await RecordDetails.ShowRecord(record, null);
+            // A save reloads the lists and selects the saved record: the clicked one is selected again.
+            await RecordDetails.ShowRecord(SelectInList(record.Id) ?? record, null);
         }
 
         private async void NewRecordBtn_Click(object sender, RoutedEventArgs e)
@@ -239,7 +259,6 @@ namespace SyvaRa
         {
             RecordDetails.IsEditing = false;
             await RefreshfromServer();
-            RecordsList.SelectedItem = RecordsList.Items.Cast<Record>().FirstOrDefault(r => r.Id == record.Id);
         }
 
         public void OnDeleteRecordSuccess(Record record)
