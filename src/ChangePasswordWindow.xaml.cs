@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using SyvaRa.DataObjects;
+using SyvaRa.Properties;
 using SyvaRa.WebServiceAPI;
 
 namespace SyvaRa
@@ -74,6 +75,13 @@ namespace SyvaRa
                 }
                 else
                 {
+                    // Signing in again after a 401, the offline copy and the remembered password take the new one.
+                    User.Instance.Password = NewPassword.Password;
+                    if (Settings.Default.Password.Length > 0)
+                        Settings.Default.Password = Utils.EncryptDPAPI(NewPassword.Password);
+                    if (Settings.Default.IsOfflineEnabled)
+                        Settings.Default.OfflineData = Utils.GetPasswordHash(NewPassword.Password);
+                    Settings.Default.Save();
                     App.ShowMessage("Password changed successfully", true);
                     this.Close();
                 }

@@ -210,6 +210,9 @@ namespace SyvaRa
                 return;
             SaveAsked = true;
             await TeamsServiceAPI.Logout();
+            // A lost session whose re-sign-in failed has already gone back to the sign-in window.
+            if (SessionEnded)
+                return;
             Utils.clearSettingsProperties();
             ShowSignIn();
         }
