@@ -2,7 +2,7 @@
 // start. Mail the real service would send (sign-up invitations, reset links, one-time links, sign-in
 // codes) is written to the console instead.
 //   dotnet run --project stubs/VaultServer                      (https://localhost:443)
-//   dotnet run --project stubs/VaultServer -- --urls https://127.0.0.1:8443 [--require-code]
+//   dotnet run --project stubs/VaultServer -- --urls https://127.0.0.1:8443 [--require-code]   (for curl: the client uses 443)
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -47,48 +47,39 @@ Open("/v1/users/store", r =>
         return Error("Name, e-mail and a password of at least " + store.PasswordLength + " characters are needed.");
     if (store.AccountByEmail(email) != null)
         return Error("An account with this e-mail already exists.");
-    var account = new Account { Id = store.NextId(), Name = name, Email = email, PasswordHash = Store.Hash(password) };
-    var invitation = store.Invitations.FirstOrDefault(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
-    if (store.Accounts.Count == 0)
-    {
-        account.IsAdmin = true;
-        store.OrgCreatorId = account.Id;
-        store.OrgName = name + "'s organization";
-    }
-    else if (invitation != null)
-    {
-        account.IsAdmin = invitation.IsAdmin;
-        if (JsonNode.Parse(invitation.Teams) is JsonObject team)
-            store.Teams.FirstOrDefault(t => t.Id == Int(team, "id"))?.Members.TryAdd(account.Id, Str(team, "is_admin") == "1");
-        store.Invitations.Remove(invitation);
-    }
-    store.Accounts.Add(account);
+    AddAccount(name, email, Store.Hash(password));
     return Success("Your account was created. Please sign in.");
 });
 
-Open("/v1/login", r =>
+Open("/v1/login", r => Results.Json(PasswordSignIn(r, store.AccountByEmail(Str(r.Body, "email")))));
+
+// Google's own sign-in is not rebuilt: the Google identity the client sends is taken as given. An account
+// with a password answers oauth_upgrade "0" (the client asks for it), one with Google alone is signed in.
+Open("/v1/oauth/google", r =>
 {
-    var account = store.AccountByEmail(Str(r.Body, "email"));
-    if (account == null || account.PasswordHash != Store.Hash(Str(r.Body, "password")))
-        return Results.Json(new JsonObject
-        {
-            ["status"] = "error", ["response"] = "Incorrect e-mail or password.",
-            ["password_changed"] = account != null && account.PasswordChanged ? "1" : "0"
-        });
-    if (requireCode && !account.Trusted)
-    {
-        string challenge = Store.NewToken();
-        int code = RandomNumberGenerator.GetInt32(100000, 1000000);
-        store.Challenges[challenge] = (account.Id, code);
-        Mail(account.Email, "Your sign-in code", code.ToString());
-        return Results.Json(new JsonObject
-        {
-            ["status"] = "success", ["multiFactorForced"] = "true", ["challenge_token"] = challenge,
-            ["response"] = "A sign-in code was sent to your e-mail."
-        });
-    }
-    store.Sessions[r.Session] = account.Id;
-    return Results.Json(store.LoginReply(account));
+    string email = Str(r.Body, "email").Trim();
+    if (email.Length == 0)
+        return ErrorWithMessage("Google gave no e-mail address for this account.");
+    var account = store.AccountByEmail(email) ?? AddAccount(Str(r.Body, "name").Trim(), email, null);
+    account.GoogleCode ??= Store.NewToken();
+    var reply = account.PasswordHash != null ? new JsonObject { ["status"] = "success" } : SignIn(r, account);
+    reply["google_code"] = account.GoogleCode;
+    reply["oauth_upgrade"] = account.PasswordHash != null ? "0" : "1";
+    return Results.Json(reply);
+});
+
+// is_login true signs in as v1/login does; false sets the password of a Google sign-up.
+Open("/v1/oauth/google/password", r =>
+{
+    var account = store.Accounts.FirstOrDefault(a => a.GoogleCode != null && a.GoogleCode == Str(r.Body, "google_code"));
+    if (Str(r.Body, "is_login") == "true")
+        return Results.Json(PasswordSignIn(r, account));
+    if (account == null)
+        return Error("Please sign in with Google again.");
+    if (Str(r.Body, "password").Length < store.PasswordLength)
+        return Error("A password of at least " + store.PasswordLength + " characters is needed.");
+    account.PasswordHash = Store.Hash(Str(r.Body, "password"));
+    return Success("Your password was set. Please sign in.");
 });
 
 Open("/v1/users/challenge/verify", r =>
@@ -238,14 +229,16 @@ User("POST", "/v1/users/invite/delete", r =>
 
 // ---- teams ----
 
-// The teams of the user asked for (TeamAccessWindow asks for a member's), the signed-in user's without one.
+// The signed-in user's teams (every team for an organization admin); asked for another user
+// (TeamAccessWindow asks for a member's), the teams that user is a member of.
 User("POST", "/v1/teams/users/all", r =>
 {
     var user = store.Account(Int(r.Body, "user_id")) ?? r.Me;
+    var teams = user == r.Me ? store.TeamsOf(user) : store.Teams.Where(t => t.Members.ContainsKey(user.Id));
     return Results.Json(new JsonObject
     {
         ["status"] = "success",
-        ["teams"] = new JsonArray(store.TeamsOf(user).Select(t => (JsonNode)new JsonObject
+        ["teams"] = new JsonArray(teams.Select(t => (JsonNode)new JsonObject
         {
             ["id"] = t.Id, ["name"] = t.Name, ["userCount"] = t.Members.Count,
             ["recordCount"] = store.Records.Count(x => x.Teams.Contains(t.Id)),
@@ -475,7 +468,7 @@ User("POST", "/v1/passwords/onetime/create", r => WithRecord(r, Int(r.Body, "rec
         ["status"] = "success", ["link"] = link,
         ["message"] = emails.Count == 0 ? "The link works once." : "The link was sent to " + string.Join(", ", emails) + "."
     });
-}, message => Results.Json(new JsonObject { ["status"] = "error", ["response"] = message, ["message"] = message })));
+}, ErrorWithMessage));
 
 User("POST", "/v2/passwords/attachments", r => WithRecord(r, Int(r.Form, "record_id"), record =>
 {
@@ -571,6 +564,7 @@ void Map(string method, string path, Func<Req, IResult> handler, bool signedIn)
 
 IResult Success(string message) => Results.Json(new JsonObject { ["status"] = "success", ["response"] = message });
 IResult Error(string message) => Results.Json(new JsonObject { ["status"] = "error", ["response"] = message });
+IResult ErrorWithMessage(string message) => Results.Json(new JsonObject { ["status"] = "error", ["response"] = message, ["message"] = message });
 
 static string Str(JsonNode node, string key) => node?[key] is JsonValue v ? v.ToString() : "";
 static int Int(object source, string key)
@@ -583,6 +577,58 @@ static IEnumerable<int> Ints(JsonNode node) =>
 
 void Mail(string to, string subject, string body) =>
     Console.WriteLine("---- mail to " + to + ": " + subject + Environment.NewLine + body + Environment.NewLine + "----");
+
+// A new account: the first one owns the organization; an invited one takes the invitation's role and team.
+Account AddAccount(string name, string email, string passwordHash)
+{
+    var account = new Account { Id = store.NextId(), Name = name, Email = email, PasswordHash = passwordHash };
+    var invitation = store.Invitations.FirstOrDefault(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
+    if (store.Accounts.Count == 0)
+    {
+        account.IsAdmin = true;
+        store.OrgCreatorId = account.Id;
+        store.OrgName = name + "'s organization";
+    }
+    else if (invitation != null)
+    {
+        account.IsAdmin = invitation.IsAdmin;
+        if (JsonNode.Parse(invitation.Teams) is JsonObject team)
+            store.Teams.FirstOrDefault(t => t.Id == Int(team, "id"))?.Members.TryAdd(account.Id, Str(team, "is_admin") == "1");
+        store.Invitations.Remove(invitation);
+    }
+    store.Accounts.Add(account);
+    return account;
+}
+
+// The sign-in reply of v1/login: the wrong-password reply, a sign-in code first (--require-code), or the session signed in.
+JsonObject PasswordSignIn(Req r, Account account)
+{
+    if (account == null || account.PasswordHash != Store.Hash(Str(r.Body, "password")))
+        return new JsonObject
+        {
+            ["status"] = "error", ["response"] = "Incorrect e-mail or password.",
+            ["password_changed"] = account != null && account.PasswordChanged ? "1" : "0"
+        };
+    return SignIn(r, account);
+}
+
+JsonObject SignIn(Req r, Account account)
+{
+    if (requireCode && !account.Trusted)
+    {
+        string challenge = Store.NewToken();
+        int code = RandomNumberGenerator.GetInt32(100000, 1000000);
+        store.Challenges[challenge] = (account.Id, code);
+        Mail(account.Email, "Your sign-in code", code.ToString());
+        return new JsonObject
+        {
+            ["status"] = "success", ["multiFactorForced"] = "true", ["challenge_token"] = challenge,
+            ["response"] = "A sign-in code was sent to your e-mail."
+        };
+    }
+    store.Sessions[r.Session] = account.Id;
+    return store.LoginReply(account);
+}
 
 string NewPassword(Account account)
 {

@@ -8,7 +8,7 @@ namespace VaultServer;
 public class Account
 {
     public int Id;
-    public string Name, Email, PasswordHash, Image = "";
+    public string Name, Email, PasswordHash, GoogleCode, Image = ""; // PasswordHash null: Google alone signs in
     public bool IsAdmin, Trusted, PasswordChanged;
     public string GoogleApps = "0";
 }
