@@ -210,15 +210,19 @@ namespace SyvaRa
                 return;
             SaveAsked = true;
             await TeamsServiceAPI.Logout();
-            // A lost session whose re-sign-in failed has already gone back to the sign-in window.
-            if (SessionEnded)
-                return;
             Utils.clearSettingsProperties();
             ShowSignIn();
         }
 
+        /// <summary>
+        /// Opens the sign-in window once, however the session ended (signed out, expired, or a
+        /// failed re-sign-in, also one during the sign-out itself).
+        /// </summary>
         private void ShowSignIn()
         {
+            if (SessionEnded)
+                return;
+            SessionEnded = true;
             var signIn = new SignInWindow();
             Application.Current.MainWindow = signIn;
             signIn.Show();
@@ -233,7 +237,6 @@ namespace SyvaRa
         {
             if (SessionEnded)
                 return;
-            SessionEnded = true;
             Utils.clearSettingsProperties();
             ShowSignIn();
         }
