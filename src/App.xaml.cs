@@ -134,7 +134,7 @@ namespace SyvaRa
 
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkChangeHandler;
-            // Registered before the first probe, so a self-hosted service's own certificate is accepted by it.
+            // Registered before the first probe, so the probe checks the service's certificate as every later call does.
             System.Net.ServicePointManager.ServerCertificateValidationCallback += Custom;
             await Task.Factory.StartNew(() => { IsInternetConnected = Utils.IsInternetConnected(); });
 
@@ -321,7 +321,7 @@ namespace SyvaRa
         {
             if(Utils.IsSelfHosted())
             {
-                return true;
+                return sslPoicyErrors == SslPolicyErrors.None;
             }
 
             switch (sslPoicyErrors) {

@@ -174,10 +174,10 @@ namespace SyvaRa
         internal static string GetUniqueId()
         {
             string strCPUID = string.Empty;
-            ManagementClass mc = new ManagementClass("win32_processor");
-            ManagementObjectCollection moc = mc.GetInstances();
-
+            using (ManagementClass mc = new ManagementClass("win32_processor"))
+            using (ManagementObjectCollection moc = mc.GetInstances())
             foreach (ManagementObject mo in moc)
+            using (mo)
             {
                 if (strCPUID == "")
                 {

@@ -182,9 +182,8 @@ namespace SyvaRa.DataObjects
                     OneRecord.StrIconUri = GetIconURI(record["image"].Type == JTokenType.Null ? null : record["image"].ToString(), OneRecord.OrgId, bIsCDNIcon);
 
                     OneRecord.TypeId = Convert.ToInt32(record["type_id"]);
-                    // A plain number token has no child values, so this sets the id to 0 even when
-                    // the server sends one.
-                    OneRecord.LastModifierId = Convert.ToInt32(record["last_modifier_id"].HasValues ? record["last_modifier_id"] : 0);
+                    // A JSON null last modifier id becomes 0.
+                    OneRecord.LastModifierId = Convert.ToInt32(record["last_modifier_id"].Type != JTokenType.Null ? record["last_modifier_id"] : 0);
 
                     OneRecord.Description = (string)record["description"];
                     OneRecord.Note = (string)record["note"];
@@ -396,7 +395,7 @@ namespace SyvaRa.DataObjects
                                     JArray jUserPic = JArray.Parse(strUri);
                                     if (jUserPic != null)
                                     {
-                                        string path = (string)((jUserPic[0] as JObject).Properties().ElementAt(0));
+                                        string path = (string)((jUserPic[0] as JObject).Properties().ElementAt(0)).ElementAt(0);
                                         OneRecord.Creator.ProfilePic = new BitmapImage(new Uri(path));
                                     }
 
@@ -608,7 +607,7 @@ namespace SyvaRa.DataObjects
                                     JArray jUserPic = JArray.Parse(strUri);
                                     if (jUserPic != null)
                                     {
-                                        string path = (string)((jUserPic[0] as JObject).Properties().ElementAt(0));
+                                        string path = (string)((jUserPic[0] as JObject).Properties().ElementAt(0)).ElementAt(0);
                                         Mmbr.ProfilePic = new BitmapImage(new Uri(path));
                                     }
 

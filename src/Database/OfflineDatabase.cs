@@ -85,11 +85,10 @@ namespace SyvaRa.Database
             List<string> arrResult = new List<string>();
             try
             {
-                using (SqliteConn.CreateCommand())
+                using (SQLiteCommand command = new SQLiteCommand(query))
                 {
-                    SQLiteCommand command = new SQLiteCommand(query);
                     command.Connection = SqliteConn;
-                    System.Data.SQLite.SQLiteDataReader sqlite_datareader = command.ExecuteReader();
+                    using (System.Data.SQLite.SQLiteDataReader sqlite_datareader = command.ExecuteReader())
                     while (sqlite_datareader.Read())
                     {
                         arrResult.Add((string)sqlite_datareader[0]);
@@ -280,10 +279,6 @@ namespace SyvaRa.Database
             return resultList;
         }
 
-        /// <summary>
-        /// This query holds a {0} placeholder and is run unformatted, and records_table has no
-        /// team_id column.
-        /// </summary>
         internal List<string> GetAllUserRecords()
         {
             Open();

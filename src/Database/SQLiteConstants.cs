@@ -53,9 +53,9 @@ namespace SyvaRa.Database
         public static readonly string Query_SelectOrgTeamsTable = "select teams_json from org_teams_table;";
         public static readonly string Query_SelectAllRecordsTable = "select record_json from records_table;";
         /// <summary>
-        /// Runs against records_table, which has no team_id column.
+        /// The user's own records are those shared with no team, the rest of the shared query's.
         /// </summary>
-        public static readonly string Query_SelectAllUsersRecordsTable = "select record_json from records_table where team_id={0};";
+        public static readonly string Query_SelectAllUsersRecordsTable = "select record_json from records_table where id not in (select record_id from record_team_mapping_table);";
         public static readonly string Query_SelectAllTemplatesTable = "select templates_json from templates_table;";
         public static readonly string Query_SelectAllFavoriteRecordsTable = "select record_json from records_table where is_favorite = 1;";
         /// <summary>

@@ -31,6 +31,11 @@ namespace SyvaRa.WebServiceAPI
 
         static internal NetworkCall Instance = new NetworkCall();
 
+        /// <summary>
+        /// A request that keeps failing in a way that is repeated is sent at most this many times.
+        /// </summary>
+        private const int MaxAttempts = 3;
+
         
         static private string user_agent = null;
                
@@ -83,7 +88,8 @@ namespace SyvaRa.WebServiceAPI
                             String sCookie = client.ResponseHeaders.Get("Set-Cookie");
                             // Keeps the Set-Cookie value from the session cookie name onward, so
                             // any cookies sent ahead of it in the same header are dropped.
-                            cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
+                            if (sCookie != null && sCookie.Contains("pwdman_session"))
+                                cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
                         }
 
                         return true;
@@ -120,6 +126,7 @@ namespace SyvaRa.WebServiceAPI
             if (!string.IsNullOrEmpty(token))
             {
                 bool bExceptionOccurred = false;
+                int attempts = 0;
 
                 do
                 {
@@ -162,19 +169,21 @@ namespace SyvaRa.WebServiceAPI
 
                         byte[] arrResult = await client.UploadDataTaskAsync(uri, arrSend);
 
-                        // Every successful response overwrites the stored cookie, so the session
-                        // cookie from the latest reply is sent on the next request.
+                        // Every successful response that sets the session cookie overwrites the
+                        // stored one, so the session cookie from the latest reply is sent on the
+                        // next request.
                         if (client.ResponseHeaders != null)
                         {
                             String sCookie = client.ResponseHeaders.Get("Set-Cookie");
 
-                            cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
+                            if (sCookie != null && sCookie.Contains("pwdman_session"))
+                                cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
                         }
 
                         string sResult = Encoding.UTF8.GetString(arrResult);
 
-                        // Returning the client only trims the pool; clients stay in the list while
-                        // the pool is small and are reused once they are no longer busy.
+                        // Returning the client puts it back among the idle ones while the pool is
+                        // small; until then no other request is given it.
                         WebClientPool.ReturnToPool(client);
 
                         return sResult;
@@ -195,9 +204,9 @@ namespace SyvaRa.WebServiceAPI
                         int Result = await HandleWebException(StatusCode, StatusMessage, Response);
                         // HandleWebException returns 401 after signing in again succeeded,
                         // and 12, 14 or 16 for keep-alive failure, timeout and unknown error; only
-                        // these repeat the request, every other result ends the loop and the
-                        // method returns "".
-                        if (Result != 401 && Result != 12 && Result != 14 && Result != 16)
+                        // these repeat the request, up to MaxAttempts sends in all. Every other
+                        // result, or the last attempt, ends the loop and the method returns "".
+                        if ((Result != 401 && Result != 12 && Result != 14 && Result != 16) || ++attempts == MaxAttempts)
                         {
                             break;
                         }
@@ -216,6 +225,7 @@ namespace SyvaRa.WebServiceAPI
             if (!string.IsNullOrEmpty(token))
             {
                 bool bExceptionOccurred = false;
+                int attempts = 0;
                 do
                 {
                     WebExceptionStatus StatusCode = WebExceptionStatus.Success;
@@ -258,7 +268,8 @@ namespace SyvaRa.WebServiceAPI
                         {
                             String strCookie = client.ResponseHeaders.Get("Set-Cookie");
 
-                            cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
+                            if (strCookie != null && strCookie.Contains("pwdman_session"))
+                                cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
                         }
 
                         WebClientPool.ReturnToPool(client);
@@ -275,7 +286,7 @@ namespace SyvaRa.WebServiceAPI
                     if (bExceptionOccurred)
                     {
                         int Result = await HandleWebException(StatusCode, StatusMessage, Response);
-                        if(Result != 401 && Result != 12 && Result != 14 && Result != 16)
+                        if ((Result != 401 && Result != 12 && Result != 14 && Result != 16) || ++attempts == MaxAttempts)
                         {
                             break;
                         }
@@ -294,6 +305,7 @@ namespace SyvaRa.WebServiceAPI
             if (!string.IsNullOrEmpty(token))
             {
                 bool bExceptionOccurred = false;
+                int attempts = 0;
                 do
                 {
                     WebExceptionStatus StatusCode = WebExceptionStatus.Success;
@@ -333,7 +345,8 @@ namespace SyvaRa.WebServiceAPI
                         {
                             String strCookie = client.ResponseHeaders.Get("Set-Cookie");
 
-                            cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
+                            if (strCookie != null && strCookie.Contains("pwdman_session"))
+                                cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
                         }
 
                         WebClientPool.ReturnToPool(client);
@@ -350,7 +363,7 @@ namespace SyvaRa.WebServiceAPI
                     if (bExceptionOccurred)
                     {
                         int Result = await HandleWebException(StatusCode, StatusMessage, Response);
-                        if (Result != 401 && Result != 12 && Result != 14 && Result != 16)
+                        if ((Result != 401 && Result != 12 && Result != 14 && Result != 16) || ++attempts == MaxAttempts)
                         {
                             break;
                         }

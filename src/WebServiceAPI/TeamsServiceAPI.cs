@@ -418,7 +418,7 @@ namespace SyvaRa.WebServiceAPI
                 writer.WriteEndObject();
             }
             string content = sb.ToString();
-            string response = await NetworkCall.Instance.GetRequest(Constants.Instance.API_BASE2 + API_CUSTOMTYPE_GETTYPE, null);
+            string response = await NetworkCall.Instance.GetRequest(Constants.Instance.API_BASE2 + API_CUSTOMTYPE_GETTYPE + id, null);
 
             return ParseResponse(response);
         }
@@ -1036,9 +1036,9 @@ namespace SyvaRa.WebServiceAPI
                 var fileContent = new ByteArrayContent(System.IO.File.ReadAllBytes(imageFileName));
                 // The MIME type comes from the Windows registry entry for the file's extension
                 // under HKEY_CLASSES_ROOT. For example, ".png" is looked up as
-                // "HKEY_CLASSES_ROOT\.png", value "Content Type". The extension is expected to
-                // have that value registered for the header to be set.
-                string mimeType = Registry.GetValue("HKEY_CLASSES_ROOT\\" + Path.GetExtension(imageFileName), "Content Type", null) as string;
+                // "HKEY_CLASSES_ROOT\.png", value "Content Type". An extension with no such value
+                // is sent as plain bytes.
+                string mimeType = Registry.GetValue("HKEY_CLASSES_ROOT\\" + Path.GetExtension(imageFileName), "Content Type", null) as string ?? "application/octet-stream";
                 fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse(mimeType);
 
                 form.Add(fileContent, "\"image\"", System.IO.Path.GetFileName(imageFileName));
@@ -1073,8 +1073,8 @@ namespace SyvaRa.WebServiceAPI
             else
                 form.Add(new StringContent(""), "\"organization_id\"");
 
-            // The image is always re-encoded as PNG bytes. The content type and the uploaded file
-            // name still come from the extension and name in strIconUri.
+            // The image is always re-encoded as PNG bytes, so it is sent as a PNG file named after
+            // strIconUri.
             if (iconSource != null && iconSource is BitmapSource)
             {
                 BitmapSource b = iconSource as BitmapSource;
@@ -1087,10 +1087,10 @@ namespace SyvaRa.WebServiceAPI
                     pixels = stream.ToArray();
                 }
                 var fileContent = new ByteArrayContent(pixels);
-                string mimeType = Registry.GetValue("HKEY_CLASSES_ROOT\\" + Path.GetExtension(strIconUri), "Content Type", null) as string;
+                string mimeType = "image/png";
                 fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse(mimeType);
 
-                form.Add(fileContent, "\"image\"", System.IO.Path.GetFileName(strIconUri));
+                form.Add(fileContent, "\"image\"", System.IO.Path.ChangeExtension(System.IO.Path.GetFileName(strIconUri), ".png"));
                 form.Add(new StringContent("true"), "\"image_only\"");
             }
             else

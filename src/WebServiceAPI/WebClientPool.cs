@@ -8,17 +8,20 @@ namespace SyvaRa.WebServiceAPI
     [ComVisible(true)]
     public class WebClientPool
     {   
+        /// <summary>
+        /// The idle clients. A client is taken out of the list while it is handed out, so no two
+        /// callers get the same one, and comes back when it is returned.
+        /// </summary>
         private List<WebClient> WebClientItems = new List<WebClient>();
 
         /// <summary>
-        /// The pool may hold more clients than this. Clients are only dropped when a used one is
-        /// returned while the count is above it.
+        /// Returned clients are kept for reuse while fewer than this many are idle; the rest are
+        /// dropped.
         /// </summary>
         private int PoolThreshold = 10;
 
         /// <summary>
-        /// Synchronized makes concurrent callers take turns, so two callers cannot both get the
-        /// same idle client. ReturnToPool is not synchronized.
+        /// Synchronized, like ReturnToPool, so concurrent callers take turns on the list.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         public WebClient GetIdleWebClientObject()
@@ -31,6 +34,7 @@ namespace SyvaRa.WebServiceAPI
                     // Headers are cleared only for reused clients, so a new client starts with no
                     // headers left from earlier requests.
                     clientItem.Headers.Clear();
+                    WebClientItems.Remove(clientItem);
                     return clientItem;
                 }
             }
@@ -40,17 +44,15 @@ namespace SyvaRa.WebServiceAPI
             client.UseDefaultCredentials = true;
             client.Proxy = WebRequest.GetSystemWebProxy();
 
-            WebClientItems.Add(client);
             return client;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ReturnToPool(WebClient item)
         {
-            // The pool only shrinks when more than this many clients exist; returned clients at or
-            // below the threshold stay for reuse.
-            if (WebClientItems.Count > PoolThreshold)
+            if (WebClientItems.Count < PoolThreshold)
             {
-                WebClientItems.Remove(item);
+                WebClientItems.Add(item);
             }
         }
     }

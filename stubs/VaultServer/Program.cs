@@ -1,5 +1,5 @@
 // Stand-in for the vault web service that SyvaRa talks to. In memory, HTTPS with a certificate made at
-// start. Mail the real service would send (sign-up invitations, reset links, one-time links, sign-in
+// the first start. Mail the real service would send (sign-up invitations, reset links, one-time links, sign-in
 // codes) is written to the console instead.
 //   dotnet run --project stubs/VaultServer                      (https://localhost:443)
 //   dotnet run --project stubs/VaultServer -- --urls https://127.0.0.1:8443 [--require-code]   (for curl: the client uses 443)
@@ -733,16 +733,25 @@ void SaveRecord(Req r, VaultRecord record, List<JsonNode> sent)
     record.UpdatedAt = Store.Now();
 }
 
+// Made at the first start and kept beside the program, so the client can trust it once: it checks the
+// certificate of a self-hosted service like any other.
 static X509Certificate2 MakeCertificate()
 {
-    using var rsa = RSA.Create(2048);
-    var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    var names = new SubjectAlternativeNameBuilder();
-    names.AddDnsName("localhost");
-    names.AddIpAddress(IPAddress.Loopback);
-    request.CertificateExtensions.Add(names.Build());
-    using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-    return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pkcs12), null);
+    string pfx = Path.Combine(AppContext.BaseDirectory, "localhost.pfx"), cer = Path.ChangeExtension(pfx, ".cer");
+    if (!File.Exists(pfx))
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pkcs12));
+        File.WriteAllBytes(cer, cert.Export(X509ContentType.Cert));
+    }
+    Console.WriteLine("Certificate: " + cer + " (trust it once on Windows: certutil -user -addstore Root \"" + cer + "\")");
+    return X509CertificateLoader.LoadPkcs12FromFile(pfx, null);
 }
 
 class Req

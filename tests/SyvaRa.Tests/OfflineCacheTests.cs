@@ -66,6 +66,7 @@ namespace SyvaRa.Tests
 
             Assert.Equal(new[] { 1 }, Ids(await OfflineDataManager.GetTeamRecords(10)));
             Assert.Equal(new[] { 1, 2 }, Ids(await OfflineDataManager.GetAllSharedRecords()));
+            Assert.Equal(new[] { 3 }, Ids(await OfflineDataManager.GetAllUserRecords()));
 
             OfflineDataManager.UpdateRecord_Favorite(3, true);
             Assert.Equal(new[] { 3 }, Ids(await OfflineDataManager.GetAllFavoriteRecords()));
