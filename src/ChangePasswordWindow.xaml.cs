@@ -28,7 +28,7 @@ namespace SyvaRa
         {
             // Only these characters satisfy the special-character rule. Letters, digits and spaces
             // do not count.
-            var szSpecialCharacters = "!\"#$%&‘()*+,-./:;<=>?@[\\]^{|}~".ToCharArray();
+            var szSpecialCharacters = "!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~".ToCharArray();
 
             if (CurrentPassword.Password.Length == 0)
             {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyvaRa.DataObjects;
 using SyvaRa.WebServiceAPI;
@@ -73,13 +74,15 @@ namespace SyvaRa
             Mouse.OverrideCursor = Cursors.Wait;
 
             JObject response = await TeamsServiceAPI.UpdateOrgName(OrgNameTextBox.Text);
-            if (response["status"].ToString() == "error")
+            if (response == null || response["status"].ToString() == "error")
             {
                 App.ShowMessage("Failed to update Organization name", true);
             }
-
-            User.Instance.OrgName = OrgNameTextBox.Text;
-            OrgNameTextBox.IsReadOnly = true;
+            else
+            {
+                User.Instance.OrgName = OrgNameTextBox.Text;
+                OrgNameTextBox.IsReadOnly = true;
+            }
             Mouse.OverrideCursor = null;
         }
 
@@ -321,16 +324,12 @@ namespace SyvaRa
         private async void ReInviteBtn_Click(object sender, RoutedEventArgs e)
         {
             var invite = (sender as Button).Tag as Invitee;
-            List<string> teamNames = new List<string>();
-            // SyvaRas is split on commas; an empty string gives one empty entry.
-            var strArr = invite.SyvaRas.Split(',');
-            foreach (var str in strArr)
-            {
-                teamNames.Add(str);
-            }
+            // SyvaRas is the JSON text of the invitation's team, which the new invitation keeps.
+            JObject syvaRa = JsonConvert.DeserializeObject(invite.SyvaRas) as JObject;
+            Team team = syvaRa == null ? null : new Team { Id = (int)syvaRa["id"], IsAdmin = (string)syvaRa["is_admin"] == "1" };
 
             Mouse.OverrideCursor = Cursors.Wait;
-            JObject response = await TeamsServiceAPI.InviteUser(invite.InviteeEmail, null, invite.IsOrgAdmin);
+            JObject response = await TeamsServiceAPI.InviteUser(invite.InviteeEmail, team, invite.IsOrgAdmin);
             Mouse.OverrideCursor = null;
             if (response != null && response["status"].ToString() == "success")
             {

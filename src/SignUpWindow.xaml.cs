@@ -91,9 +91,13 @@ namespace SyvaRa
                 }
                 LoginProgress.Visibility = System.Windows.Visibility.Hidden;
 
-                // Error and response text are shown separately, and sign-in opens whether or not
-                // the service reported an error.
-                if (err.Length > 0) App.ShowMessage(err, true);
+                // An error keeps the window and what was typed, so the sign-up can be tried again;
+                // otherwise the service's text is shown and sign-in opens.
+                if (err.Length > 0)
+                {
+                    App.ShowMessage(err, true);
+                    return;
+                }
                 if (ret.Length > 0) App.ShowMessage(ret, true);
                 var signInWindow = new SignInWindow();
                 signInWindow.Show();

@@ -67,6 +67,7 @@ namespace SyvaRa
                     ToggleButton toggle = sender as ToggleButton;
                     if (toggle != null)
                         toggle.IsChecked = false;
+                    return;
                 }
             }
 
@@ -79,15 +80,15 @@ namespace SyvaRa
                     RemoveTeams.Add(team);
             }
             JObject RemoveUser = await TeamsServiceAPI.RemoveUserFromTeams(RemoveTeams, this.UserId);
-            // A null response here is not reported as a failure, whereas a null response from the
-            // add call is.
-            if (RemoveUser != null && RemoveUser["status"].ToString() == "error")
+            // A failed call, like a failed add, keeps the window open so the change can be saved again.
+            if (RemoveUser == null || RemoveUser["status"].ToString() == "error")
             {
                 Mouse.OverrideCursor = null;
                 App.ShowMessage("Failed to update teams for this user", true);
                 ToggleButton toggle = sender as ToggleButton;
                 if (toggle != null)
                     toggle.IsChecked = true;
+                return;
             }
             Mouse.OverrideCursor = null;
             Close();

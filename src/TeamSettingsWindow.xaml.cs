@@ -182,12 +182,13 @@ namespace SyvaRa
 
         /// <summary>
         /// Team.Name changes only after the service accepts the new name, so a failed save leaves
-        /// the old name for Cancel to restore. Any status other than "error" counts as success.
+        /// the old name for Cancel to restore. Any reply whose status is not "error" counts as
+        /// success.
         /// </summary>
         private async void NameSave_Click(object sender, RoutedEventArgs e)
         {
             JObject response = await TeamsServiceAPI.UpdateTeamName(Team.Id, TeamNameTextBox.Text);
-            if (response["status"].ToString() == "error")
+            if (response == null || response["status"].ToString() == "error")
             {
                 App.ShowMessage("Failed to update Team name", true);
                 return;
@@ -287,6 +288,7 @@ namespace SyvaRa
             {
                 Members.Remove(Member);
                 NonMembers.Add(Member);
+                CurrentTeamMembers.Remove(Member);
             }
             else
             {
@@ -382,7 +384,7 @@ namespace SyvaRa
 
             }
 
-            foreach (Invitee invite in User.Instance.Organization.Invitees)
+            foreach (Invitee invite in User.Instance.Organization.Invitees ?? new ObservableCollection<Invitee>())
             {
                 // SyvaRas holds JSON text. Only an object whose "id" equals this team's Id adds
                 // the invite. Arrays and other shapes are skipped.
@@ -408,20 +410,25 @@ namespace SyvaRa
             IsEnabled = false;
             Mouse.OverrideCursor = Cursors.Wait;
 
-            // Only the first address before a comma is invited.
+            // Each address between commas is invited, until one is refused.
             var emails = EmailToinvite.Text.Split(',');
             // team is the same object as Team, so IsAdmin stays set on Team and is sent again by
             // Resend.
             Team team = Team as Team;
             team.IsAdmin = IsMakeAdmin;
 
-            JObject response;
-            response = await TeamsServiceAPI.InviteUser(emails[0], team, isOrgAdmin: false);
+            JObject response = null;
+            foreach (string email in emails)
+            {
+                response = await TeamsServiceAPI.InviteUser(email.Trim(), team, isOrgAdmin: false);
+                if (response == null || response["status"].ToString() != "success")
+                    break;
+            }
             // The wait cursor is cleared before the result is checked, so failures also restore
             // it.
             Mouse.OverrideCursor = null;
 
-            if (response != null)
+            if (response != null && response["status"].ToString() == "success")
             {
                 IsMakeAdmin = false;
 
@@ -433,7 +440,8 @@ namespace SyvaRa
                 if (orgDetails != null)
                 {
                     User.Instance.ParseOrgDetails(orgDetails);
-                    Invitees = User.Instance.Organization.Invitees;
+                    Invitees = new ObservableCollection<Invitee>();
+                    await GetInviteList();
                 }
                 Mouse.OverrideCursor = null;
             }
@@ -517,7 +525,7 @@ namespace SyvaRa
             JObject response = await TeamsServiceAPI.InviteUser(((Invitee)(sender as Control).Tag).InviteeEmail, Team, isOrgAdmin: false);
             Mouse.OverrideCursor = null;
 
-            if (response != null)
+            if (response != null && response["status"].ToString() == "success")
             {
                 App.ShowMessage("Invitation resent", true);
             }

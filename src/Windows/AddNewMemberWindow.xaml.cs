@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -36,14 +37,20 @@ namespace SyvaRa.Windows
                 syvaRaList.Add(Convert.ToString(team.Id));
             }
             Mouse.OverrideCursor = Cursors.Wait;
-            // The listed team's IsAdmin is the signed-in user's own role; the invitee joins as a
-            // member, since the window has no team-admin choice.
-            Team selectedTeam = AllTeamsListBox.SelectedItem as Team;
-            Team inviteTeam = selectedTeam == null ? null : new Team { Id = selectedTeam.Id, IsAdmin = false };
-            JObject response = await TeamsServiceAPI.InviteUser(emails[0], inviteTeam, MakeAdminBtn.IsChecked.Value);
+            // Each address is invited to each chosen team, one call each, as a call carries one
+            // team. The invitee joins as a member, since the window has no team-admin choice.
+            List<string> replies = new List<string>();
+            foreach (string email in emails) {
+                foreach (string teamId in syvaRaList.DefaultIfEmpty()) {
+                    Team inviteTeam = teamId == null ? null : new Team { Id = Convert.ToInt32(teamId), IsAdmin = false };
+                    JObject response = await TeamsServiceAPI.InviteUser(email.Trim(), inviteTeam, MakeAdminBtn.IsChecked.Value);
+                    if (response != null)
+                        replies.Add(response["response"].ToString());
+                }
+            }
             Mouse.OverrideCursor = null;
-            if (response != null) {
-                App.ShowMessage(response["response"].ToString(), true);
+            if (replies.Count > 0) {
+                App.ShowMessage(string.Join("\n", replies), true);
                 InviteEmail.Text = "";
                 DialogResult = true;
             }

@@ -62,9 +62,10 @@ namespace SyvaRa.Windows
 
       if (result == IPStatus.Success)
       {
-        Settings.Default.Hostname = HostUri.Host+HostUri.AbsolutePath;
+        // Authority keeps a port other than the scheme's default.
+        Settings.Default.Hostname = HostUri.Authority+HostUri.AbsolutePath;
         Settings.Default.Save();
-        Constants.Instance.URI_HOST = HostUri.Host + HostUri.AbsolutePath;
+        Constants.Instance.URI_HOST = HostUri.Authority + HostUri.AbsolutePath;
         this.Close();
         return;
       }

@@ -2,7 +2,7 @@
 // the first start. Mail the real service would send (sign-up invitations, reset links, one-time links, sign-in
 // codes) is written to the console instead.
 //   dotnet run --project stubs/VaultServer                      (https://localhost:443)
-//   dotnet run --project stubs/VaultServer -- --urls https://127.0.0.1:8443 [--require-code]   (for curl: the client uses 443)
+//   dotnet run --project stubs/VaultServer -- --urls https://localhost:8443 [--require-code]   (the client's Server: https://localhost:8443)
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -209,14 +209,21 @@ User("POST", "/v2/users/invite", r =>
         team.Members[member.Id] = Str(teamNode, "is_admin") == "1";
         return Success(member.Name + " was added to " + team.Name + ".");
     }
-    // A re-invitation with no team keeps the teams the invitation had.
-    var earlier = store.Invitations.FirstOrDefault(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
-    store.Invitations.RemoveAll(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
-    store.Invitations.Add(new Invitation
+    // One invitation per team: a team's own is replaced, as is one with no team, and a re-invitation
+    // with no team keeps the ones there are.
+    Func<Invitation, bool> mine = i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase);
+    bool isAdmin = Str(r.Body, "is_admin") == "1";
+    if (team == null && store.Invitations.Any(mine))
+        store.Invitations.Where(mine).ToList().ForEach(i => i.IsAdmin = isAdmin);
+    else
     {
-        Email = email, IsAdmin = Str(r.Body, "is_admin") == "1",
-        Teams = team == null ? earlier?.Teams ?? "[]" : new JsonObject { ["id"] = team.Id.ToString(), ["is_admin"] = Str(teamNode, "is_admin") }.ToJsonString()
-    });
+        store.Invitations.RemoveAll(i => mine(i) && (i.Teams == "[]" || JsonNode.Parse(i.Teams) is JsonObject t && Int(t, "id") == team?.Id));
+        store.Invitations.Add(new Invitation
+        {
+            Email = email, IsAdmin = isAdmin,
+            Teams = team == null ? "[]" : new JsonObject { ["id"] = team.Id.ToString(), ["is_admin"] = Str(teamNode, "is_admin") }.ToJsonString()
+        });
+    }
     Mail(email, "Invitation to " + store.OrgName, r.Me.Name + " invites you to " + store.OrgName + (team == null ? "" : ", team " + team.Name) + ". Sign up with this e-mail.");
     return Success("Invitation sent to " + email + ".");
 });
@@ -578,24 +585,25 @@ static IEnumerable<int> Ints(JsonNode node) =>
 void Mail(string to, string subject, string body) =>
     Console.WriteLine("---- mail to " + to + ": " + subject + Environment.NewLine + body + Environment.NewLine + "----");
 
-// A new account: the first one owns the organization; an invited one takes the invitation's role and team.
+// A new account: the first one owns the organization; an invited one takes its invitations' role and teams.
 Account AddAccount(string name, string email, string passwordHash)
 {
     var account = new Account { Id = store.NextId(), Name = name, Email = email, PasswordHash = passwordHash };
-    var invitation = store.Invitations.FirstOrDefault(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase));
+    var invitations = store.Invitations.Where(i => string.Equals(i.Email, email, StringComparison.OrdinalIgnoreCase)).ToList();
     if (store.Accounts.Count == 0)
     {
         account.IsAdmin = true;
         store.OrgCreatorId = account.Id;
         store.OrgName = name + "'s organization";
     }
-    else if (invitation != null)
-    {
-        account.IsAdmin = invitation.IsAdmin;
-        if (JsonNode.Parse(invitation.Teams) is JsonObject team)
-            store.Teams.FirstOrDefault(t => t.Id == Int(team, "id"))?.Members.TryAdd(account.Id, Str(team, "is_admin") == "1");
-        store.Invitations.Remove(invitation);
-    }
+    else
+        foreach (var invitation in invitations)
+        {
+            account.IsAdmin |= invitation.IsAdmin;
+            if (JsonNode.Parse(invitation.Teams) is JsonObject team)
+                store.Teams.FirstOrDefault(t => t.Id == Int(team, "id"))?.Members.TryAdd(account.Id, Str(team, "is_admin") == "1");
+            store.Invitations.Remove(invitation);
+        }
     store.Accounts.Add(account);
     return account;
 }
