@@ -138,7 +138,7 @@ namespace SyvaRa.Custom
         {
             get
             {
-                if (RecordIcon.Source == new BitmapImage(new Uri("pack://application:,,,/SyvaRa;component/Resources/Image-placeholder-Record.png")))
+                if ((RecordIcon.Source as BitmapImage)?.UriSource == new Uri("pack://application:,,,/SyvaRa;component/Resources/Image-placeholder-Record.png"))
                     return true;
                 else
                     return false;
@@ -400,7 +400,10 @@ namespace SyvaRa.Custom
                     // An OrgId above 0 loads it as an org record.
                     OriginalRecord = await GetRecord(OriginalRecord.Id, OriginalRecord.OrgId > 0);
                     if (OriginalRecord == null)
+                    {
+                        HideIndicator();
                         return;
+                    }
                     OriginalRecord.LoadIcon();
                         
                     IsIconChangedByUser = false;
@@ -496,7 +499,7 @@ namespace SyvaRa.Custom
         {
             DueDatePopup.IsOpen = false;
             if (DueDateCalendar.SelectedDate != null)
-                CurrentRecord.RemindDate = string.Format("{0:yyyy-MM-dd hh:mm:ss}", DueDateCalendar.SelectedDate);
+                CurrentRecord.RemindDate = string.Format("{0:yyyy-MM-dd HH:mm:ss}", DueDateCalendar.SelectedDate);
         }
 
         /// <summary>
@@ -749,7 +752,8 @@ namespace SyvaRa.Custom
                 {
                     System.Windows.Input.Mouse.OverrideCursor = null;
                     App.ShowMessage(jsonResp["response"].ToString(), true);
-                    callbacks.OnDeleteRecordSuccess(CurrentRecord);
+                    if (jsonResp["status"].ToString() == "success")
+                        callbacks.OnDeleteRecordSuccess(CurrentRecord);
                 }
                 this.IsEnabled = true;
                 System.Windows.Input.Mouse.OverrideCursor = null;
@@ -858,10 +862,11 @@ namespace SyvaRa.Custom
                 MentionedMembers.Clear();
                 MentionedTeams.Clear();
                 NewComment.Text = "";
-                NewComment.IsEnabled = true;
                 CommentsScroll.ScrollToBottom();
                 App.SendAnalyticsEvent(Constants.EventCategory_Record, Constants.EventAction_Commented);
             }
+            // A failed comment stays in the box, which is enabled again for another try.
+            NewComment.IsEnabled = true;
         }
 
         private void UserSuggestionsPopup_Closed(object sender, EventArgs e)
@@ -1088,12 +1093,12 @@ namespace SyvaRa.Custom
                                     }
                             }
                         }
-                        HideIndicator();
                     }
                     else if((jsonResp != null) && (jsonResp["response"].ToString() == "Invalid or Missing token"))
                     {
                         callbacks.OnSessionExpired();
                     }
+                    HideIndicator();
                 }
                 else
                 {
@@ -1173,9 +1178,11 @@ namespace SyvaRa.Custom
                     App.SendAnalyticsEvent(Constants.EventCategory_Record, Constants.EventAction_Edited);
                 }
 
-                // The record is reloaded from the server after saving and replaces CurrentRecord.
-                // It is fetched as an org record when any member or team is an editor.
-                CurrentRecord = await GetRecord(CurrentRecord.Id, (CurrentRecord.Members.Where( (x) => (x.IsEditor)).Count() > 0) || (CurrentRecord.Teams.Where( (x) => x.IsEditor).Count() > 0));
+                // After a save that reached the server the record is reloaded and replaces
+                // CurrentRecord; after a failed one the user's edits stay for another try. It is
+                // fetched as an org record when any member or team is an editor.
+                if ((CurrentRecord.Id != 0) && (IsSaveSuccess))
+                    CurrentRecord = await GetRecord(CurrentRecord.Id, (CurrentRecord.Members.Where( (x) => (x.IsEditor)).Count() > 0) || (CurrentRecord.Teams.Where( (x) => x.IsEditor).Count() > 0));
                 // Attachment failures do not stop the success path. They are reported separately,
                 // and the method still returns true.
                 if ((CurrentRecord.Id != 0) && (IsSaveSuccess))

@@ -35,8 +35,8 @@ namespace SyvaRa.DataBinding
             }
             catch (Exception)
             {
-                // Unparseable text shows today's date rather than an error.
-                return String.Format("{0:MM/dd/yyyy}", DateTime.Now);
+                // Unparseable text is shown as it is, not as some other date.
+                return time;
             }
         }
 

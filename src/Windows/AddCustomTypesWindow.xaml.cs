@@ -179,6 +179,11 @@ namespace SyvaRa.Windows
 
                     result = null;
                 }
+                else
+                {
+                    RecordProgressContainer.Visibility = Visibility.Hidden;
+                    App.ShowMessage("Failed to save the record type", true);
+                }
             }
         }
 
