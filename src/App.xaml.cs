@@ -454,12 +454,12 @@ namespace SyvaRa
 
         internal void ShowGlobalProgress()
         {
-            ((MainWindow)(MainWindow)).ShowGlobalProgress(true);
+            ((MainWindow)MainWindow).ShowGlobalProgress(true);
         }
 
         internal void HideGlobalProgress()
         {
-            ((MainWindow)(MainWindow)).ShowGlobalProgress(false);
+            ((MainWindow)MainWindow).ShowGlobalProgress(false);
         }
         #endregion
     }

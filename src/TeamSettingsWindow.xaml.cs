@@ -414,7 +414,7 @@ namespace SyvaRa
             var emails = EmailToinvite.Text.Split(',');
             // team is the same object as Team, so IsAdmin stays set on Team and is sent again by
             // Resend.
-            Team team = Team as Team;
+            Team team = Team;
             team.IsAdmin = IsMakeAdmin;
 
             JObject response = null;

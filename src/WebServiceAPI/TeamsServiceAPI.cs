@@ -1756,7 +1756,7 @@ namespace SyvaRa.WebServiceAPI
             string content = sb.ToString();
 
             string response = await NetworkCall.Instance.PostRequest(Constants.Instance.API_BASE + API_USER_CHALLENGE_VERIFY, content);
-            return (JObject)ParseResponse(response);
+            return ParseResponse(response);
         }
 
         /// <summary>
@@ -1766,7 +1766,7 @@ namespace SyvaRa.WebServiceAPI
         internal static async Task<JObject> GetInfo()
         {
             string response = await NetworkCall.Instance.GetRequest(Constants.Instance.API_BASE + API_USER_GETINFO, null);
-            return (JObject)ParseResponse(response);
+            return ParseResponse(response);
         }
 
         /// <summary>
@@ -1821,7 +1821,7 @@ namespace SyvaRa.WebServiceAPI
         internal static async Task<JObject> GetAllNotifications()
         {
             string response = await NetworkCall.Instance.GetRequest(Constants.Instance.API_BASE + API_USER_NOTIFICATION_ALL, null);
-            return (JObject)ParseResponse(response);
+            return ParseResponse(response);
         }
 
         /// <summary>

@@ -272,7 +272,7 @@ namespace SyvaRa.Windows
                 // Three parents up from the button is the row template's Border, so the search
                 // finds only this row's popup. Changing the nesting in the template changes what
                 // this reaches.
-                var myPopup = TreeHelper.FindChild<System.Windows.Controls.Primitives.Popup>(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent((DependencyObject)button))), "ShowHidePopup");
+                var myPopup = TreeHelper.FindChild<System.Windows.Controls.Primitives.Popup>(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(button))), "ShowHidePopup");
                 myPopup.IsOpen = true;
             }
         }
