@@ -417,8 +417,7 @@ namespace SyvaRa
             public async Task SendAsync()
             {
                 HttpContent httpContent = new StringContent(this.ToString());
-                HttpResponseMessage message = await GAService.HttpClient.PostAsync("https://www.google-analytics.com/collect", httpContent);
-                message.ToString();
+                await GAService.HttpClient.PostAsync("https://www.google-analytics.com/collect", httpContent);
 
             }
 

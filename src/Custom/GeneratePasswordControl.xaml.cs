@@ -21,7 +21,6 @@ namespace SyvaRa.Custom
         {
             RecordField rf = (RecordField)this.Tag;
             // Tag must hold a RecordField, or the cast throws.
-            object rtf = DataContext;
 
             // Length is at least 1, since the XAML sets Minimum="1"; it starts at 16, and both
             // toggles start checked.

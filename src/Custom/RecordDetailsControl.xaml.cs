@@ -983,8 +983,7 @@ namespace SyvaRa.Custom
                     OfflineDataManager.UpdateRecord(recordId, actualRecordJson);
                 }
             }
-            Record rec = JSONParser.ParseSingleRecord(recordJson);
-            return rec;
+            return JSONParser.ParseSingleRecord(recordJson);
         }
 
         async Task<bool> SaveRecord()

@@ -256,7 +256,6 @@ namespace SyvaRa.WebServiceAPI
                         client.Headers.Add("token", token);
                         client.Headers.Add("platform", "windows");
 
-                        string s = client.Headers.ToString();
                         // The multipart body is serialized to bytes up front, so its boundary must
                         // match the Boundary sent in the Content-Type header.
                         byte[] arrSend = await multipartContent.ReadAsByteArrayAsync();
