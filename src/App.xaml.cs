@@ -101,7 +101,7 @@ namespace SyvaRa
             );
 
             // Crash Reporting via HockeyApp
-            HockeyClient.Current.Configure("YOUR_HOCKEYAPP_APP_ID");
+            HockeyClient.Current.Configure(Constants.HOCKEYAPP_SECRET);
 
             Current.DispatcherUnhandledException += AppDispatcherUnhandledException;
 

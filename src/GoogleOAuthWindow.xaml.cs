@@ -135,7 +135,7 @@ namespace SyvaRa
                     //Authorization code is whatever comes after "code="
                     string authCode = title.Substring(title.IndexOf("=") + 1);
 
-                    string tokenURI = "code=" + authCode + "&client_id=" + Constants.GoogleClientID + "&client_secret=" + Constants.GoogleSecretKey + "&redirect_uri=urn:ietf:wg:oauth:2.0:oob&grant_type=authorization_code";
+                    string tokenURI = "code=" + authCode + "&client_id=" + Constants.GoogleClientID + "&client_secret=" + Constants.GoogleSecretKey + "&redirect_uri=" + Constants.GoogleRedirectURI + "&grant_type=authorization_code";
 
                     WebBrowserView.Visibility = Visibility.Hidden;
 
@@ -287,7 +287,7 @@ namespace SyvaRa
                 using (var client = new WebClient())
                 {
                     string postData = "refresh_token=" + User.Instance.GoogleRefreshToken + "&client_id=" + Constants.GoogleClientID +
-                    "&client_secret=" + Constants.GoogleSecretKey + "&redirect_uri=urn:ietf:wg:oauth:2.0:oob&grant_type=refresh_token";
+                    "&client_secret=" + Constants.GoogleSecretKey + "&redirect_uri=" + Constants.GoogleRedirectURI + "&grant_type=refresh_token";
 
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
                     client.Headers.Add(HttpRequestHeader.AcceptCharset, "UTF-8");
