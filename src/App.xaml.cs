@@ -135,7 +135,7 @@ namespace SyvaRa
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += NetworkChangeHandler;
             // Registered before the first probe, so the probe checks the service's certificate as every later call does.
-            System.Net.ServicePointManager.ServerCertificateValidationCallback += Custom;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
             await Task.Factory.StartNew(() => { IsInternetConnected = Utils.IsInternetConnected(); });
 
             byte[] key = new byte[20];
@@ -317,14 +317,14 @@ namespace SyvaRa
         }
 
         #region Resources
-        public bool Custom(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPoicyErrors)
+        public bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             if(Utils.IsSelfHosted())
             {
-                return sslPoicyErrors == SslPolicyErrors.None;
+                return sslPolicyErrors == SslPolicyErrors.None;
             }
 
-            switch (sslPoicyErrors) {
+            switch (sslPolicyErrors) {
                 case SslPolicyErrors.RemoteCertificateNotAvailable:
                     return false;
                 case SslPolicyErrors.RemoteCertificateNameMismatch:
@@ -335,7 +335,7 @@ namespace SyvaRa
                 default:
                     if (!((HttpWebRequest)sender).RequestUri.OriginalString.Contains(Constants.Instance.URI_BASE))
                     {
-                        return sslPoicyErrors == SslPolicyErrors.None;
+                        return sslPolicyErrors == SslPolicyErrors.None;
                     }
                     try
                     {

@@ -331,15 +331,15 @@ namespace SyvaRa
 
         public static string GeneratePassword(int length, bool bNeedNumbers, bool bNeedSymbols)
         {
-            var lowercaseCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
+            var allowedCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
             var numericCharacters = "0123456789";
             var specialCharacters = @"!""#$%&‘()*+,-./:;<=>?@[\]^{|}~";
 
             if (bNeedNumbers)
-                lowercaseCharacters += numericCharacters;
+                allowedCharacters += numericCharacters;
 
             if (bNeedSymbols)
-                lowercaseCharacters += specialCharacters;
+                allowedCharacters += specialCharacters;
 
             if (length < 0)
             {
@@ -349,7 +349,7 @@ namespace SyvaRa
             {
                 throw new ArgumentException("length is too big", "length");
             }
-            var characterArray = lowercaseCharacters.ToCharArray();
+            var characterArray = allowedCharacters.ToCharArray();
             var bytes = new byte[length * 8];
             var rngProvider = new System.Security.Cryptography.RNGCryptoServiceProvider();
             rngProvider.GetBytes(bytes);

@@ -106,7 +106,7 @@ namespace SyvaRa.Custom
 
         private Record OriginalRecord;
 
-        ObservableCollection<Item> CIDSuggestionList = new ObservableCollection<Item>();
+        ObservableCollection<Item> MentionSuggestionList = new ObservableCollection<Item>();
         List<Member> MentionedMembers = new List<Member>();
         List<Team> MentionedTeams = new List<Team>();
 
@@ -543,7 +543,7 @@ namespace SyvaRa.Custom
         {
             // The list is cleared on every keystroke, so the suggestions match only the current
             // token.
-            CIDSuggestionList.Clear();
+            MentionSuggestionList.Clear();
             if (!ShowSuggesstions('@'))
             {
                 ShowSuggesstions('#');
@@ -573,14 +573,14 @@ namespace SyvaRa.Custom
                     {
                         foreach (Member member in User.Instance.Organization.Members)
                         {
-                            CIDSuggestionList.Add(member);
+                            MentionSuggestionList.Add(member);
                         }
                     }
                     else if (metaChar == '#')
                     {
                         foreach (Team team in User.Instance.MyTeams)
                         {
-                            CIDSuggestionList.Add(team);
+                            MentionSuggestionList.Add(team);
                         }
                     }
                 }
@@ -593,7 +593,7 @@ namespace SyvaRa.Custom
                         foreach (Member member in User.Instance.Organization.Members)
                         {
                             if (member.Name.ToLower().StartsWith(mentioningString))
-                                CIDSuggestionList.Add(member);
+                                MentionSuggestionList.Add(member);
                         }
                     }
                     else if (metaChar == '#')
@@ -601,14 +601,14 @@ namespace SyvaRa.Custom
                         foreach (Team team in User.Instance.MyTeams)
                         {
                             if (team.Name.ToLower().StartsWith(mentioningString))
-                                CIDSuggestionList.Add(team);
+                                MentionSuggestionList.Add(team);
                         }
                     }
                 }
 
-                if (CIDSuggestionList.Count() > 0)
+                if (MentionSuggestionList.Count() > 0)
                 {
-                    SuggestionListbox.ItemsSource = CIDSuggestionList;
+                    SuggestionListbox.ItemsSource = MentionSuggestionList;
                     UserSuggestionsPopup.IsOpen = true;
                     return true;
                 }
@@ -871,7 +871,7 @@ namespace SyvaRa.Custom
 
         private void UserSuggestionsPopup_Closed(object sender, EventArgs e)
         {
-            CIDSuggestionList.Clear();
+            MentionSuggestionList.Clear();
         }
 
         /// <summary>
@@ -1614,7 +1614,7 @@ namespace SyvaRa.Custom
             next.MoveFocus(new TraversalRequest(FocusNavigationDirection.Down));
         }
 
-        #region FalsifyScroll
+        #region Icon suggestions
 
         private void RecordDescription_LostFocus(object sender, RoutedEventArgs e)
         {
