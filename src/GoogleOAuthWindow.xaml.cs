@@ -151,14 +151,14 @@ namespace SyvaRa
                         // surfaces from this async void handler.
                         var result = client.UploadData("https://www.googleapis.com/oauth2/v4/token", null, checkoutArgs);
 
-                        var strResult = JsonConvert.DeserializeObject<JObject>(ASCIIEncoding.ASCII.GetString(result));
+                        var tokenReply = JsonConvert.DeserializeObject<JObject>(ASCIIEncoding.ASCII.GetString(result));
 
                         User.Instance.GoogleAuthCode = authCode;
-                        User.Instance.GoogleAccessToken = strResult["access_token"].ToString();
+                        User.Instance.GoogleAccessToken = tokenReply["access_token"].ToString();
                         // Indexing a missing key returns null and ToString then throws, so a
                         // response without a refresh token fails here.
-                        User.Instance.GoogleRefreshToken = strResult["refresh_token"].ToString();
-                        User.Instance.GoogleIdToken = strResult["id_token"].ToString();
+                        User.Instance.GoogleRefreshToken = tokenReply["refresh_token"].ToString();
+                        User.Instance.GoogleIdToken = tokenReply["id_token"].ToString();
 
                         if (User.Instance.GoogleIdToken.Length > 0)
                         {
@@ -297,9 +297,9 @@ namespace SyvaRa
                     // later refreshes.
                     var result = client.UploadData("https://www.googleapis.com/oauth2/v3/token", null, checkoutArgs);
 
-                    var strResult = JsonConvert.DeserializeObject<JObject>(ASCIIEncoding.ASCII.GetString(result));
-                    User.Instance.GoogleAccessToken = strResult["access_token"].ToString();
-                    User.Instance.GoogleIdToken = strResult["id_token"].ToString();
+                    var tokenReply = JsonConvert.DeserializeObject<JObject>(ASCIIEncoding.ASCII.GetString(result));
+                    User.Instance.GoogleAccessToken = tokenReply["access_token"].ToString();
+                    User.Instance.GoogleIdToken = tokenReply["id_token"].ToString();
                 }
             });
         }
