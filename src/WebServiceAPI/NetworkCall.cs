@@ -83,14 +83,7 @@ namespace SyvaRa.WebServiceAPI
                             token = jResult["session_token"].ToString();
                         }
 
-                        if (client.ResponseHeaders != null)
-                        {
-                            String sCookie = client.ResponseHeaders.Get("Set-Cookie");
-                            // Keeps the Set-Cookie value from the session cookie name onward, so
-                            // any cookies sent ahead of it in the same header are dropped.
-                            if (sCookie != null && sCookie.Contains("pwdman_session"))
-                                cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
-                        }
+                        KeepSessionCookie(client);
 
                         return true;
                     }
@@ -114,6 +107,23 @@ namespace SyvaRa.WebServiceAPI
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Every successful response that sets the session cookie overwrites the stored one, so the
+        /// session cookie from the latest reply is sent on the next request. The Set-Cookie value is
+        /// kept from the session cookie name onward, so any cookies sent ahead of it in the same
+        /// header are dropped; a reply that does not set it leaves the stored one.
+        /// </summary>
+        private static void KeepSessionCookie(WebClient client)
+        {
+            if (client.ResponseHeaders != null)
+            {
+                String sCookie = client.ResponseHeaders.Get("Set-Cookie");
+
+                if (sCookie != null && sCookie.Contains("pwdman_session"))
+                    cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
+            }
         }
 
         async internal Task<String> PostRequest(string uri, string postData)
@@ -169,16 +179,7 @@ namespace SyvaRa.WebServiceAPI
 
                         byte[] arrResult = await client.UploadDataTaskAsync(uri, arrSend);
 
-                        // Every successful response that sets the session cookie overwrites the
-                        // stored one, so the session cookie from the latest reply is sent on the
-                        // next request.
-                        if (client.ResponseHeaders != null)
-                        {
-                            String sCookie = client.ResponseHeaders.Get("Set-Cookie");
-
-                            if (sCookie != null && sCookie.Contains("pwdman_session"))
-                                cookie = sCookie.Substring(sCookie.IndexOf("pwdman_session"));
-                        }
+                        KeepSessionCookie(client);
 
                         string sResult = Encoding.UTF8.GetString(arrResult);
 
@@ -263,13 +264,7 @@ namespace SyvaRa.WebServiceAPI
                         byte[] arrResult = await client.UploadDataTaskAsync(uri, arrSend);
                         String extractedString = System.Text.Encoding.UTF8.GetString(arrResult);
 
-                        if (client.ResponseHeaders != null)
-                        {
-                            String strCookie = client.ResponseHeaders.Get("Set-Cookie");
-
-                            if (strCookie != null && strCookie.Contains("pwdman_session"))
-                                cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
-                        }
+                        KeepSessionCookie(client);
 
                         WebClientPool.ReturnToPool(client);
 
@@ -340,13 +335,7 @@ namespace SyvaRa.WebServiceAPI
                         }
                         byte[] sResult = await client.DownloadDataTaskAsync(uri);
 
-                        if (client.ResponseHeaders != null)
-                        {
-                            String strCookie = client.ResponseHeaders.Get("Set-Cookie");
-
-                            if (strCookie != null && strCookie.Contains("pwdman_session"))
-                                cookie = strCookie.Substring(strCookie.IndexOf("pwdman_session"));
-                        }
+                        KeepSessionCookie(client);
 
                         WebClientPool.ReturnToPool(client);
 
